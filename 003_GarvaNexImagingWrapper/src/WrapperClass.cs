@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using ImageMagick;
+using ImageMagick.Drawing;
 
 namespace GarvaNex.ImagingWrapper
 {
@@ -23,12 +24,12 @@ namespace GarvaNex.ImagingWrapper
             MagickImage img = new MagickImage(sourceFile);
             // The rectangle is cast to int, so fractional coordinates are truncated: 10.7 becomes
             // 10.
-            img.Page = new MagickGeometry((int) r.X, (int) r.Y, (int) r.Width, (int) r.Height);
+            img.Page = new MagickGeometry((int) r.X, (int) r.Y, (uint) r.Width, (uint) r.Height);
             collection.Add(img);
         }
 
         public void Write(string outfile) {
-            MagickImage final = collection.Montage(new MontageSettings() { Geometry = new MagickGeometry(_width, _height) });
+            IMagickImage<byte> final = collection.Montage(new MontageSettings() { Geometry = new MagickGeometry((uint)_width, (uint)_height) });
             final.Write(outfile);
             // Clearing after writing lets the same canvas build another montage.
             collection.Clear();
@@ -84,7 +85,7 @@ namespace GarvaNex.ImagingWrapper
             {
                 MagickImage image = new MagickImage(source);
                 if( image.ColorSpace != ColorSpace.sRGB ) {
-                    image.AddProfile(ColorProfile.SRGB);
+                    image.SetProfile(ColorProfiles.SRGB);
                 }
 
                 // A zero density would make the size division below infinite, so the density falls
@@ -112,7 +113,7 @@ namespace GarvaNex.ImagingWrapper
                 // image is fitted into.
                 if (lowQuality > 0) {
                     image.Strip();
-                    image.Sample(new MagickGeometry(lowQuality));
+                    image.Sample(new MagickGeometry((uint)lowQuality));
                 }
 
                 result = image.ToBitmapSource();
@@ -142,8 +143,8 @@ namespace GarvaNex.ImagingWrapper
                         || image.ColorSpace == ColorSpace.scRGB)
                 {
                     image.BlackPointCompensation = true;
-                    image.AddProfile(ColorProfile.SRGB);
-                    image.AddProfile(ColorProfile.USWebCoatedSWOP);
+                    image.SetProfile(ColorProfiles.SRGB);
+                    image.SetProfile(ColorProfiles.USWebCoatedSWOP);
                 }
                 double total = 0;
                 cyan_coverage = image.Statistics().GetChannel((PixelChannel.Cyan)).Mean;
@@ -151,12 +152,12 @@ namespace GarvaNex.ImagingWrapper
                 yellow_coverage = image.Statistics().GetChannel((PixelChannel.Yellow)).Mean;
                 black_coverage = image.Statistics().GetChannel((PixelChannel.Black)).Mean;
 
-                // This turns each channel mean into a fraction of full ink, so a mean of 32768
-                // gives 0.5.
-                cyan_coverage = cyan_coverage / 65536;
-                magenta_coverage = magenta_coverage / 65536;
-                yellow_coverage = yellow_coverage / 65536;
-                black_coverage = black_coverage / 65536;
+                // This turns each channel mean into a fraction of full ink, so a mean of half
+                // Quantum.Max gives 0.5.
+                cyan_coverage = cyan_coverage / Quantum.Max;
+                magenta_coverage = magenta_coverage / Quantum.Max;
+                yellow_coverage = yellow_coverage / Quantum.Max;
+                black_coverage = black_coverage / Quantum.Max;
 
                 // The sum of four fractions runs from 0 to 4. For example, 0.5 + 0.4 + 0.3 + 0.2 =
                 // 1.4, which means 140 % total ink.
@@ -187,7 +188,7 @@ namespace GarvaNex.ImagingWrapper
                 if( ForceJpeg ) {
                     // JPEG has no alpha channel, so transparent areas are flattened onto white.
                     image.BackgroundColor = MagickColors.White;
-                    image.Alpha(AlphaOption.Remove);
+                    image.Alpha(AlphaAction.Remove);
                     // The extension of dest is replaced with .jpg, so the written file can differ
                     // from the path passed in.
                     image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
@@ -207,7 +208,7 @@ namespace GarvaNex.ImagingWrapper
                 image.Rotate(degrees);
                 if( ForceJpeg ) {
                     image.BackgroundColor = MagickColors.White;
-                    image.Alpha(AlphaOption.Remove);
+                    image.Alpha(AlphaAction.Remove);
                     image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
                 } else
                     image.Write(dest);
@@ -229,18 +230,18 @@ namespace GarvaNex.ImagingWrapper
                 // sRGB with perceptual intent and black point compensation.
                 if (image.ColorSpace != ColorSpace.sRGB )
                 {
-                    image.AddProfile(ColorProfile.SRGB);
-                    image.AddProfile(new ColorProfile(profilePath));
+                    image.SetProfile(ColorProfiles.SRGB);
+                    image.SetProfile(new ColorProfile(profilePath));
                 }
                 else {
-                    image.AddProfile(ColorProfile.SRGB);
-                    image.AddProfile(new ColorProfile(profilePath));
+                    image.SetProfile(ColorProfiles.SRGB);
+                    image.SetProfile(new ColorProfile(profilePath));
                 }
 
                 if( ForceJpeg ) {
                     image.Quality = 100;
                     image.BackgroundColor = MagickColors.White;
-                    image.Alpha(AlphaOption.Remove);
+                    image.Alpha(AlphaAction.Remove);
                     image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
                 } else
                     image.Write(dest);
@@ -262,13 +263,13 @@ namespace GarvaNex.ImagingWrapper
             image.BorderColor = MagickColors.White;
             // The frame is added on all four sides, so a 1000x800 image with border 50 becomes
             // 1100x900 before the caption and marks are drawn.
-            image.Border(border);
+            image.Border((uint)border);
             // With south gravity the y offset of 10 is measured up from the bottom edge, so the
             // caption sits 10 px above it.
             var caption = new DrawableText(0, 10, text);
             var grav = new DrawableGravity(Gravity.South);
             var font = new DrawableFont("Arial");
-            var antialias = new DrawableTextAntialias(true);
+            var antialias = DrawableTextAntialias.Enabled;
             var psize = new DrawableFontPointSize(28);
             var black = new DrawableFillColor(MagickColors.Black);
             image.Draw(caption, grav, font, antialias, psize, black);
@@ -300,13 +301,13 @@ namespace GarvaNex.ImagingWrapper
             if ( ForceSrgb ) {
                 if (image.ProfileNames.Count() == 0)
                 {
-                    image.AddProfile(ColorProfile.SRGB, true);
+                    image.SetProfile(ColorProfiles.SRGB);
                 }
             }
 
             if( ForceJpeg ) {
                 image.BackgroundColor = MagickColors.White;
-                image.Alpha(AlphaOption.Remove);
+                image.Alpha(AlphaAction.Remove);
                 image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
             } else
                     image.Write(dest);
@@ -342,12 +343,12 @@ namespace GarvaNex.ImagingWrapper
                 if ( ForceSrgb ) {
                     if (image.ProfileNames.Count() == 0)
                     {
-                        image.AddProfile(ColorProfile.SRGB, true);
+                        image.SetProfile(ColorProfiles.SRGB);
                     }
                 }
                 if( ForceJpeg ) {
                     image.BackgroundColor = MagickColors.White;
-                    image.Alpha(AlphaOption.Remove);
+                    image.Alpha(AlphaAction.Remove);
                     image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
                 } else
                     image.Write(dest);
@@ -401,7 +402,7 @@ namespace GarvaNex.ImagingWrapper
         {
             get
             {
-                ExifProfile profile = pointer.GetExifProfile();
+                IExifProfile profile = pointer.GetExifProfile();
                 System.Windows.Media.Imaging.BitmapMetadata metadata = new System.Windows.Media.Imaging.BitmapMetadata(profile.Name);
 
                 return base.Metadata;
@@ -483,7 +484,7 @@ namespace GarvaNex.ImagingWrapper
                     channel = Channels.Blue;
                     break;
                 case WBitmapChannel.Grays:
-                    channel = Channels.Grays;
+                    channel = Channels.Gray;
                     break;
                 case WBitmapChannel.Gray:
                     channel = Channels.Red;
@@ -524,7 +525,6 @@ namespace GarvaNex.ImagingWrapper
         }
 
         public static WBitmap FromFile(string srcFile, bool onlyThumbnail = false) {
-            string cacheDir = MagickAnyCPU.CacheDirectory;
             var assemblyFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
             // PostScript and PDF input needs Ghostscript, which is looked for next to the
             // executable.
@@ -586,7 +586,7 @@ namespace GarvaNex.ImagingWrapper
         {
             get
             {
-                return pointer != null ? pointer.Width : 0;
+                return pointer != null ? (int)pointer.Width : 0;
             }
         }
 
@@ -594,7 +594,7 @@ namespace GarvaNex.ImagingWrapper
         {
             get
             {
-                return pointer != null ? pointer.Height : 0;
+                return pointer != null ? (int)pointer.Height : 0;
             }
         }
 
@@ -606,18 +606,18 @@ namespace GarvaNex.ImagingWrapper
         }
 
         public System.Windows.Media.Imaging.BitmapSource Thumbnail(int height = 400) {
-            MagickImage thumb = pointer.GetExifProfile().CreateThumbnail();
+            IMagickImage<byte> thumb = pointer.GetExifProfile().CreateThumbnail();
             thumb = null;
             if (thumb == null)
             {
                 // This shrinks the wrapped image itself, so every later property and pixel read
                 // sees the smaller size.
-                pointer.Thumbnail(0, height);
+                pointer.Thumbnail(0, (uint)height);
                 return pointer.ToBitmapSource();
             }
             else {
                 thumb.Interpolate = PixelInterpolateMethod.Mesh;
-                thumb.Resize(0, height);
+                thumb.Resize(0, (uint)height);
                 return thumb.ToBitmapSource();
             }
         }
@@ -631,7 +631,7 @@ namespace GarvaNex.ImagingWrapper
         }
 
         public void Histogram() {
-            IDictionary<MagickColor, int> histogram = pointer.Histogram();
+            IReadOnlyDictionary<IMagickColor<byte>, uint> histogram = pointer.Histogram();
             MagickColor temp = new MagickColor();
         }
 
