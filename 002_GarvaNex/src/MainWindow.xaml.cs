@@ -1237,7 +1237,7 @@ namespace GarvaNex
                     {
                         lock (pp1)
                         {
-                            return pp1.RenderPage(pp1.OutputDPI, 90, pp1.PageSizeCentimeters.Height, true, "", out newSize, false, false);
+                            return pp1.RenderPage(pp1.OutputDPI, 90, pp1.PageSizeCentimeters.Height, true, "", ref newSize, false, false);
                         }
                     }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 
@@ -2646,7 +2646,7 @@ namespace GarvaNex
                     st.Close();
                     encoder = null;
                 }
-                this.pp1.SaveCanvas(out ms, saveddir);
+                this.pp1.SaveCanvas(ref ms, saveddir);
                 ms.Seek(0, SeekOrigin.Begin);
                 Stream fs = new System.IO.FileStream(dlg.FileName + ".tmp", System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
                 ms.CopyTo(fs);
@@ -2688,8 +2688,8 @@ namespace GarvaNex
                 entryFileStream.Close();
 
 
-                System.Windows.Size szz;
-                MemoryStream final = pp1.RenderPage(96, 90, 10, true, "", out szz, true, false);
+                System.Windows.Size szz = new System.Windows.Size();
+                MemoryStream final = pp1.RenderPage(96, 90, 10, true, "", ref szz, true, false);
                 final.Position = 0;
                 System.IO.Compression.ZipArchiveEntry entry2 = zip.CreateEntry(System.IO.Path.GetFileNameWithoutExtension(dlg.FileName) + ".png", 
                     System.IO.Compression.CompressionLevel.Fastest);

@@ -23,7 +23,6 @@ using System.Windows.Media.Animation;
 using System.Linq;
 #endregion
 
-using MelraRen.Controls;
 using System.Text;
 using System.Collections.ObjectModel;
 

@@ -6,13 +6,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Documents;
-using System.ServiceModel.Security.Tokens;
 using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 
-using MelraRen.Controls.CS;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -20,7 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Documents;
-using System.ServiceModel.Security.Tokens;
 using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;
@@ -31,7 +28,6 @@ using System.Management;
 using System.Reflection;
 using System.Collections.Specialized;
 using System.Windows.Media.Effects;
-using MelraRen.Controls.CS;
 namespace MelraRen.BookEditor.Controls.CS
 {
     public partial class PhotoPage : System.Windows.Controls.Canvas, System.IDisposable, System.ComponentModel.INotifyPropertyChanged
@@ -649,7 +645,7 @@ namespace MelraRen.BookEditor.Controls.CS
         /// With obj null, the selection is cleared only when removeSelection is true. Otherwise
         /// nothing happens and no event is raised.
         /// </summary>
-        public void selectObject(FrameworkElement obj, bool removeSelection) //if not removing selection, the object is just added to the selection
+        public void selectObject(FrameworkElement obj, bool removeSelection = true) //if not removing selection, the object is just added to the selection
         {
 
             LicenseControl.SetProduct("bookeditor");

@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
-using MelraRen.Controls.CS;
 using System.IO;
 using System.Windows.Media.Effects;
 using System.Xml;
@@ -492,11 +491,11 @@ namespace MelraRen.BookEditor.Controls.CS
         public static readonly DependencyProperty IsCoverBackgroundProperty = DependencyProperty.RegisterAttached("IsCoverBackground", typeof(bool), typeof(PhotoPage), new PropertyMetadata(false));
 
         public static readonly DependencyProperty ImageRotateAngleProperty = DependencyProperty.RegisterAttached("ImageRotateAngle", typeof(double), typeof(PhotoPage), new PropertyMetadata(0.0));
-        public static readonly DependencyProperty DistorciProperty = DependencyProperty.RegisterAttached("Distorci", typeof(bool), typeof(PhotoPage), new PropertyMetadata(null));
-        public static readonly DependencyProperty ImageScaleXProperty = DependencyProperty.RegisterAttached("ImageScaleX", typeof(double), typeof(PhotoPage), new PropertyMetadata(null));
+        public static readonly DependencyProperty DistorciProperty = DependencyProperty.RegisterAttached("Distorci", typeof(bool), typeof(PhotoPage), new PropertyMetadata(false));
+        public static readonly DependencyProperty ImageScaleXProperty = DependencyProperty.RegisterAttached("ImageScaleX", typeof(double), typeof(PhotoPage), new PropertyMetadata(0.0));
 
-        public static readonly DependencyProperty IsCustomUserModelProperty = DependencyProperty.RegisterAttached("IsCustomUserModel", typeof(bool), typeof(PhotoPage), new PropertyMetadata(null));
-        public static readonly DependencyProperty ImageScaleYProperty = DependencyProperty.RegisterAttached("ImageScaleY", typeof(double), typeof(PhotoPage), new PropertyMetadata(null));
+        public static readonly DependencyProperty IsCustomUserModelProperty = DependencyProperty.RegisterAttached("IsCustomUserModel", typeof(bool), typeof(PhotoPage), new PropertyMetadata(false));
+        public static readonly DependencyProperty ImageScaleYProperty = DependencyProperty.RegisterAttached("ImageScaleY", typeof(double), typeof(PhotoPage), new PropertyMetadata(0.0));
         public static readonly DependencyProperty UIOpacityMaskProperty = DependencyProperty.RegisterAttached("UIOpacityMask", typeof(string), typeof(PhotoPage), new PropertyMetadata(null, UIOpacity_PropertyChanged));
 
         #endregion
@@ -598,12 +597,12 @@ namespace MelraRen.BookEditor.Controls.CS
 
        
         /// <summary>
-        /// Everything a page needs is set by the field initializers above.
+        /// The field initializers above set up the page; the constructor adds its page adorner.
         /// </summary>
         public PhotoPage()
             : base()
         {
-
+            CreatePageAdorner();
         }
 
         

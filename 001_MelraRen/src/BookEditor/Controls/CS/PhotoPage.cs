@@ -13,7 +13,6 @@ using System.Windows.Shapes;
 using System.Windows.Media;
 using System.Windows.Documents;
 using System.Xml;
-using MelraRen.Controls.CS;
 using Microsoft.Win32;
 using System.Management;
 

@@ -1,0 +1,8 @@
+namespace MelraRen.BookEditor.Controls.CS
+{
+    public enum PageTypes { Book }
+
+    public class PageLayout
+    {
+    }
+}
