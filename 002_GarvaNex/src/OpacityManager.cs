@@ -1,4 +1,3 @@
-using ColorPickerLib.Services.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,13 +10,9 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using GarvaNex.ImagingWrapper;
-using GarvaNex.ImagingWrapper.Masks;
-using GarvaNex.ImagingWrapper.Shapes;
 using BelroTor;
 using System.Windows.Shapes;
-using GarvaNex.ImagingWrapper.Decorators;
 using System.Drawing.Text;
-using Mapper;
 using System.Windows.Media.Effects;
 using System.IO.Compression;
 using System.Windows.Threading;

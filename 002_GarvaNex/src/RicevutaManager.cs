@@ -1,4 +1,3 @@
-using ColorPickerLib.Services.Logging;
 
 using System;
 using System.Collections.Generic;
@@ -13,8 +12,6 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using BelroTor;
 using GarvaNex.ImagingWrapper;
-using GarvaNex.ImagingWrapper.Masks;
-using GarvaNex.ImagingWrapper.Shapes;
 using Point = System.Drawing.Point;
 using Brushes = System.Drawing.Brushes;
 using Path = System.IO.Path;

@@ -1,5 +1,3 @@
-using ColorPickerLib;
-using ColorPickerLib.ColorSpaces;
 using System;
 using System.Drawing;
 using System.Windows;
@@ -10,12 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using MelraRen.BookEditor.Controls.CS;
-using System.Windows.Interactivity;
-using Bukimedia.PrestaSharp.Entities;
-using Bukimedia.PrestaSharp.Factories;
 using System.ComponentModel.Design;
-using Mapper;
-using Mapper.Source.Model.XML;
 using Color = System.Windows.Media.Color;
 using DashStyle = System.Drawing.Drawing2D.DashStyle;
 using Matrix = System.Drawing.Drawing2D.Matrix;

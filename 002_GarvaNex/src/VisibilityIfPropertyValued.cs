@@ -1,4 +1,3 @@
-using ColorPickerLib;
 using System;
 using System.Windows;
 using System.Windows.Controls;
