@@ -61,7 +61,7 @@ namespace GarvaNex
         public static Dictionary<string, System.Windows.Media.Imaging.BitmapSource> ImageCache = new Dictionary<string, BitmapSource>();
         public static Dictionary<string, System.Windows.Media.Imaging.BitmapSource> MaskCache = new Dictionary<string, BitmapSource>();
 
-        public static List<string> GetCategories(WeLab.i18n translator = null)
+        public static List<string> GetCategories(BelroTor.i18n translator = null)
         {
             List<string> res = new List<string>();
             foreach (string folder in Directory.GetDirectories(graphicsPath))
@@ -115,7 +115,7 @@ namespace GarvaNex
             return response;
         }
 
-        public static List<TemplatesElement> GetGraphics(WeLab.i18n translator = null, int categoryIndex = 0)
+        public static List<TemplatesElement> GetGraphics(BelroTor.i18n translator = null, int categoryIndex = 0)
         {
             List<TemplatesElement> response = new List<TemplatesElement>();
             // categoryIndex must be below the number of categories or the indexer throws. Order
