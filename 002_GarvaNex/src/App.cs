@@ -374,9 +374,9 @@ namespace GarvaNex
 
         private static void ActivateOtherWindow()
         {
-            // This matches only a top-level window titled exactly "GarvaNex". If none is found,
-            // nothing happens.
-            var other = FindWindow(null, "GarvaNex");
+            // This matches only a top-level window titled exactly programName, the main window's
+            // title. If none is found, nothing happens.
+            var other = FindWindow(null, programName);
             if (other != System.IntPtr.Zero)
             {
                 SetForegroundWindow(other);

@@ -209,6 +209,8 @@ namespace GarvaNex
                     
                 }
             }
+            if (!ParametriGenerali_tmp.Contains("lang=" + langCode))
+                ParametriGenerali_tmp.Add("lang=" + langCode);
 
             writer = new StreamWriter(App.programDir + "Install.ini", false);
 

@@ -387,6 +387,7 @@ namespace GarvaNex
                         {
                             MessageBox.Show(translator.GetString("Il PC deve essere connesso ad internet per continuare l'installazione. Disattiva eventuali Anti-Virus o Firewall, poi riavvia il programma."), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                             Application.Current.Shutdown();
+                            return;
                         }
                         FirstInstall = true;
                         WaitMessageText = "Sto installando i layout";
@@ -477,6 +478,7 @@ namespace GarvaNex
 
                 ser2 = null;
             }
+            HotfolderManager.TryStartHotfolder();
             //._._._._._.
             try
             {
@@ -732,6 +734,7 @@ namespace GarvaNex
             
             try
             {
+                CodaManager.SalvaCode();
             }
             catch { }
             //.............
@@ -746,6 +749,7 @@ namespace GarvaNex
                 OptionManager.SaveOption("", CodediStampa.SelectedItem);
             }
             catch { }
+            HotfolderManager.TryStopHotfolder();
         }
         //------------------------------------------------------
 
@@ -1573,6 +1577,7 @@ namespace GarvaNex
             NuovoDocumento r = new NuovoDocumento();
             r.altezza.Text = Math.Round(pp1.PageSizeCentimeters.Height, 2).ToString();
             r.larghezza.Text = Math.Round(pp1.PageSizeCentimeters.Width, 2).ToString();
+            r.dpi.Text = pp1.OutputDPI.ToString();
             r.Owner = this;
             if (r.ShowDialog() == true)
             {
@@ -1977,9 +1982,11 @@ namespace GarvaNex
                     item.ContextMenu.Items.Add(new MenuItem() { Header = translator.GetString("Ruota") });
                     item.ContextMenu.Items.Add(new MenuItem() { Header = translator.GetString("Cancella") });
                     item.ContextMenu.Items.Add(new MenuItem() { Header = translator.GetString("Duplica") });
+                    item.ContextMenu.Items.Add(new MenuItem() { Header = translator.GetString("Ridimensiona") });
                     (item.ContextMenu.Items[0] as MenuItem).Click += new RoutedEventHandler(TavMontaggio_Ruota);
                     (item.ContextMenu.Items[1] as MenuItem).Click += new RoutedEventHandler(TavMontaggio_Cancella);
                     (item.ContextMenu.Items[2] as MenuItem).Click += new RoutedEventHandler(TavMontaggio_Duplica);
+                    (item.ContextMenu.Items[3] as MenuItem).Click += new RoutedEventHandler(TavMontaggio_Ridimensiona);
                 }
                 catch (Exception)
                 {
@@ -2016,9 +2023,7 @@ namespace GarvaNex
             HotFolderSet hs1 = HotfolderManager.hotfolder1;
             HotFolderSettings x = new HotFolderSettings();
             x.Owner = this;
-            List<string> l = new List<string>(new string[] { "WeGadget" });
             List<int> min = new List<int>(new int[] { 1, 2, 5, 10, 20, 30, 60 });
-            x.comboBox.ItemsSource = l;
             x.checkEvery.ItemsSource = min;
             x.checkBox.IsChecked = hs1.enable;
             x.checkBox1.IsChecked = hs1.website;
@@ -2050,6 +2055,7 @@ namespace GarvaNex
                 fs.Close();
 
                 ser = null;
+                HotfolderManager.TryStartHotfolder();
             }
         }
 

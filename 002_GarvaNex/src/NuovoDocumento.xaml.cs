@@ -95,8 +95,8 @@ namespace GarvaNex {
                 alt *= 2.54;
             }
             if (FormatManager.DefaultMeasureUnit == MeasureUnit.Millimeters) {
-                largh *= 10;
-                alt *= 10;
+                largh /= 10;
+                alt /= 10;
             }
 
             // Set before both branches; the template branch then reads pp1.Width and pp1.Height.

@@ -391,7 +391,7 @@ namespace GarvaNex
             ExceptionThrown = false;
             toDel = new List<string>();
             Dictionary<string, string> result = new Dictionary<string, string>();
-            List<string> toverify = TemplateManager.GetGraphicsTemplateFiles("resource/opacity");
+            List<string> toverify = OpacityManager.GetGraphicsTemplateFiles("resource/opacity");
             List<string> remoteMatchingFiles = new List<string>();
 
             try
