@@ -363,7 +363,6 @@ namespace MelraRen.BookEditor.Controls.CS
                         g.Children.Remove(k);
                 }
                 SetUIOpacityMask(g, null);
-                if (photo != null) photo.OpacityMask = null;
                 _haschanged = true;
             }
         }

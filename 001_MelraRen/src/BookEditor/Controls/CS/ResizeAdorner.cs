@@ -49,7 +49,7 @@ namespace MelraRen.BookEditor.Controls.CS
             move.DragCompleted += (s, e) => FireResized();
             for (int i = 0; i < 4; i++)
             {
-                Thumb t = new Thumb() { Width = HandleSize, Height = HandleSize, Tag = i, Cursor = i % 3 == 0 ? System.Windows.Input.Cursors.SizeNWSE : System.Windows.Input.Cursors.SizeNESW };
+                Thumb t = new Thumb() { Width = HandleSize, Height = HandleSize, Tag = i, Cursor = i % 2 == 0 ? System.Windows.Input.Cursors.SizeNWSE : System.Windows.Input.Cursors.SizeNESW };
                 t.DragStarted += (s, e) => _page.RaiseBeforeChange();
                 t.DragDelta += Corner_DragDelta;
                 t.DragCompleted += (s, e) => FireResized();
