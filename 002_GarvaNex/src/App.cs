@@ -295,7 +295,7 @@ namespace GarvaNex
             }
             // The mutex is released before the new process starts, so the new copy gets createdNew
             // true and is not treated as a duplicate.
-            System.Diagnostics.Process.Start(System.Reflection.Assembly.GetEntryAssembly().Location);
+            System.Diagnostics.Process.Start(Environment.ProcessPath);
             Application.Current.Shutdown();
         }
 

@@ -334,7 +334,7 @@ namespace GarvaNex
                             RunningMode = SoftwareLicensingRunningMode.Try;
                             break;
                         case UserActionResponse.Buy:
-                            System.Diagnostics.Process.Start(App.Website);
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(App.Website) { UseShellExecute = true });
                             RunningMode = SoftwareLicensingRunningMode.TryBuy;
                             WelcomeScreen(w);
                             break;

@@ -77,7 +77,7 @@ namespace GarvaNex
                                 if (UpdateManager.GetLocalSoftwareMD5() == UpdateManager.GetRemoteSoftwareMD5()) {
                                     if (MessageBox.Show(translator.GetString("Una nuova versione del software è stata scaricata. Vuoi installare ora?"), "", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) { 
                                         //The installer was downloaded, launch it
-                                        System.Diagnostics.Process.Start(UpdateManager.GetLocalSoftwareDownload());
+                                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(UpdateManager.GetLocalSoftwareDownload()) { UseShellExecute = true });
                                         this.Dispatcher.Invoke(new Action(() => App.Current.Shutdown(0)));
                                     }
                                 }
@@ -88,7 +88,7 @@ namespace GarvaNex
                     else {
                         if (MessageBox.Show(translator.GetString("Una nuova versione del software è stata scaricata. Vuoi installare ora?"), "", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) { 
                             //The installer was downloaded, launch it
-                            System.Diagnostics.Process.Start(UpdateManager.GetLocalSoftwareDownload());
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(UpdateManager.GetLocalSoftwareDownload()) { UseShellExecute = true });
                             this.Dispatcher.Invoke(new Action(() => App.Current.Shutdown(0)));
                         }
                     }
@@ -2350,12 +2350,12 @@ namespace GarvaNex
 
         private void Button_Click_5(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(App.Videotutorial);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(App.Videotutorial) { UseShellExecute = true });
         }
 
         private void Button_Click_6(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(App.Website);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(App.Website) { UseShellExecute = true });
         }
 
 
@@ -2513,7 +2513,7 @@ namespace GarvaNex
         private void OpenUrl(string url)
         {
             try {
-                System.Diagnostics.Process.Start(url);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch {
             }
