@@ -74,10 +74,27 @@ namespace MelraRen.BookEditor.Controls.CS
             }
         }
 
+        /// <summary>
+        /// The product's mask, shown over the whole page by a child Image named "masklayer" that
+        /// lets clicks through. The child, not this property, is what the page's markup keeps.
+        /// </summary>
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public BitmapSource LayerMask
         {
             get { return layerMask; }
-            set { layerMask = value; }
+            set
+            {
+                layerMask = value;
+                foreach (FrameworkElement k in this.Children.OfType<FrameworkElement>().Where(k => k.Name.ToLower().StartsWith("masklayer")).ToList())
+                    this.Children.Remove(k);
+                mLay = null;
+                if (value == null) return;
+                mLay = new Image() { Name = "masklayer", Source = value, Stretch = Stretch.Fill, Width = this.Width, Height = this.Height, IsHitTestVisible = false };
+                Canvas.SetLeft(mLay, 0);
+                Canvas.SetTop(mLay, 0);
+                if (SourceFile(value) != null) SetImageUri(mLay, SourceFile(value));
+                this.Children.Add(mLay);
+            }
         }
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -164,6 +181,15 @@ namespace MelraRen.BookEditor.Controls.CS
             return img;
         }
 
+        /// <summary>
+        /// The file a bitmap was loaded from through its UriSource, or null.
+        /// </summary>
+        static string SourceFile(BitmapSource source)
+        {
+            Uri u = (source as BitmapImage)?.UriSource;
+            return u != null && u.IsAbsoluteUri && u.IsFile ? u.LocalPath : null;
+        }
+
         internal static BitmapSource LoadBitmap(string file, int decodePixelHeight)
         {
             using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -239,13 +265,14 @@ namespace MelraRen.BookEditor.Controls.CS
             Canvas.SetLeft(panel, (this.Width - panel.Width) / 2);
             Canvas.SetTop(panel, (this.Height - panel.Height) / 2);
             ResetImagePos(img, panel);
+            if (SourceFile(source) != null) SetImageUri(panel, SourceFile(source));
             this.Children.Add(panel);
             _haschanged = true;
         }
 
         /// <summary>
         /// Puts another photo file in an existing frame. Unless keepRotation is set, the new photo
-        /// starts unrotated.
+        /// starts unrotated; its scale is kept either way.
         /// </summary>
         public void ReplaceImage(string file, FrameworkElement frame, bool keepRotation)
         {
@@ -260,7 +287,9 @@ namespace MelraRen.BookEditor.Controls.CS
             else
             {
                 SetImageRotateAngle(img, 0);
-                img.Source = b;
+                TransformGroup g = GetTransformedBitmap(img);
+                ((RotateTransform)g.Children[0]).Angle = 0;
+                img.Source = new TransformedBitmap(b, g);
             }
             SetImageUri(frame, file);
             ResetImagePos(img, frame as Grid);
@@ -342,6 +371,8 @@ namespace MelraRen.BookEditor.Controls.CS
         {
             RaiseBeforeChange();
             MenuTarget(e).SendToBack();
+            // The background layer stays the lowest.
+            if (BGLayer() != null) BGLayer().SendToBack();
             _haschanged = true;
         }
 

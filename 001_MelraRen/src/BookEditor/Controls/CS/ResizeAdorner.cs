@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 
 namespace MelraRen.BookEditor.Controls.CS
@@ -29,6 +30,7 @@ namespace MelraRen.BookEditor.Controls.CS
         Thumb move = new Thumb() { Opacity = 0, Cursor = System.Windows.Input.Cursors.SizeAll };
         Thumb[] corners = new Thumb[4];
         RotateThumb rotate = new RotateThumb() { Width = HandleSize, Height = HandleSize };
+        Rectangle water = new Rectangle() { IsHitTestVisible = false };
 
         Color _line1 = Colors.White;
         Color _line2 = Colors.Black;
@@ -41,6 +43,10 @@ namespace MelraRen.BookEditor.Controls.CS
             _page = page;
             _element = element;
             _vc = new VisualCollection(this);
+            // The water effect: the element mirrored just below it, fading out.
+            water.Fill = new VisualBrush(element) { RelativeTransform = new ScaleTransform(1, -1, 0.5, 0.5) };
+            water.OpacityMask = new LinearGradientBrush(Color.FromArgb(128, 0, 0, 0), Colors.Transparent, 90);
+            _vc.Add(water);
             _vc.Add(line1);
             _vc.Add(line2);
             _vc.Add(move);
@@ -144,7 +150,7 @@ namespace MelraRen.BookEditor.Controls.CS
 
         /// <summary>
         /// Corners 0..3 are top-left, top-right, bottom-right, bottom-left. With LockResizeStretch
-        /// the element keeps its proportions.
+        /// the element keeps its proportions. A text box's font is scaled with its height.
         /// </summary>
         void Corner_DragDelta(object sender, DragDeltaEventArgs e)
         {
@@ -160,6 +166,7 @@ namespace MelraRen.BookEditor.Controls.CS
             if (corner < 2) Canvas.SetTop(_element, Top + h - nh);
             _element.Width = nw;
             _element.Height = nh;
+            if (_element is TextBlock) ((TextBlock)_element).FontSize *= nh / h;
             if (_element is Grid) PhotoPage.ResetImagePos(PhotoPage.GetPhoto(_element), (Grid)_element);
         }
 
@@ -179,7 +186,8 @@ namespace MelraRen.BookEditor.Controls.CS
 
         /// <summary>
         /// Applies the element's UIOpacityMask image file as its photo's opacity mask, or clears
-        /// the mask when there is no such file.
+        /// the mask when there is no such file. The brush keeps the file's Uri, so the page's
+        /// markup can be written and read back.
         /// </summary>
         public void UpdateOpacityMask()
         {
@@ -190,7 +198,14 @@ namespace MelraRen.BookEditor.Controls.CS
             if (String.IsNullOrEmpty(mask) || !File.Exists(mask))
                 photo.OpacityMask = null;
             else
-                photo.OpacityMask = new ImageBrush(PhotoPage.LoadBitmap(mask, 0)) { Stretch = Stretch.Fill };
+            {
+                BitmapImage b = new BitmapImage();
+                b.BeginInit();
+                b.UriSource = new Uri(mask);
+                b.CacheOption = BitmapCacheOption.OnLoad;
+                b.EndInit();
+                photo.OpacityMask = new ImageBrush(b) { Stretch = Stretch.Fill };
+            }
         }
 
         protected override int VisualChildrenCount
@@ -206,6 +221,8 @@ namespace MelraRen.BookEditor.Controls.CS
         protected override Size ArrangeOverride(Size finalSize)
         {
             double w = AdornedElement.RenderSize.Width, h = AdornedElement.RenderSize.Height, s = HandleSize / 2;
+            water.Visibility = PhotoPage.GetWaterEffect(_element) ? Visibility.Visible : Visibility.Collapsed;
+            water.Arrange(new Rect(0, h, w, h));
             line1.Arrange(new Rect(0, 0, w, h));
             line2.Arrange(new Rect(0, 0, w, h));
             move.Arrange(new Rect(0, 0, w, h));
