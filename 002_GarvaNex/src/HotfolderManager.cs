@@ -58,7 +58,7 @@ namespace GarvaNex
         {
             while (!bwHotfolder1.CancellationPending)
             {
-                if (hotfolder1.websiteType == "ZenroVo")
+                if (hotfolder1.enable && hotfolder1.website && hotfolder1.websiteType == "ZenroVo")
                 {
                     ZenroVoDownloadOrders(hotfolder1);
                 }

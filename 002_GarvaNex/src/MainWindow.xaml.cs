@@ -1202,9 +1202,13 @@ namespace GarvaNex
 
 
         private string _lastsaveModelDir = "";
+        // Copie da mettere in coda con il prossimo "Metti in coda"
+        private int _copieInCoda = 1;
         // ------------------------------- METTERE IN CODA -----------------------------
         private void MettereInCoda_Click(object sender, RoutedEventArgs e)
         {
+            int copie = _copieInCoda;
+            _copieInCoda = 1;
             string file = DateTime.Now.ToString("HH_mm_ss") + "__" + _currentProductName;
             if (MessageBox.Show(translator.GetString("Vuoi salvare la lavorazione?"), "", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
@@ -1264,7 +1268,7 @@ namespace GarvaNex
                 {
                     IsBusy = true;
                     string filef = (string)wo.Result;
-                    MettiInCoda(filef);
+                    for (int i = 0; i < copie; i++) MettiInCoda(filef);
                     (s as BackgroundWorker).Dispose();
 
                     GC.Collect();
@@ -1335,7 +1339,7 @@ namespace GarvaNex
                 ImageItem.SetRealHeight(im, double.Parse(r.altezza.Text));
 
                 double originalRatio = double.Parse(r.altezza.Text) / double.Parse(r.larghezza.Text);
-                double currentRatio = im.Source.Width / im.Source.Height;
+                double currentRatio = im.imageSource.Height / im.imageSource.Width;
 
                 double scale = CurrentWorkingTable.Width / f.Width;
                 im.Height = double.Parse(r.altezza.Text) * scale;
@@ -1348,6 +1352,9 @@ namespace GarvaNex
                     ImageItem.SetRealWidth(im, double.Parse(r.altezza.Text));
                     ImageItem.SetRealHeight(im, double.Parse(r.larghezza.Text));
                 }
+                // The arrangement below sizes the item from these, as the file's loading sets them
+                im.rotatedHeight = im.Width;
+                im.rotatedWidth = im.Height;
                 im.InvalidateArrange();
                 im.InvalidateMeasure();
                 im.InvalidateVisual();
@@ -1836,6 +1843,11 @@ namespace GarvaNex
 
         private void MettereInCodaCopieMultiple_Click(object sender, RoutedEventArgs e)
         {
+            Duplica r = new Duplica();
+            r.Owner = this;
+            if (r.ShowDialog() == true && int.TryParse(r.copie.Text, out _copieInCoda) && _copieInCoda > 0)
+                MettereInCoda_Click(sender, e);
+            _copieInCoda = 1;
         }
 
         private void PrinterSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)

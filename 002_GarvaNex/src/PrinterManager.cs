@@ -618,7 +618,11 @@ namespace GarvaNex
                                     {
                                         Image img = Image.FromFile(printjob.montageFile);
                                         
-                                        pager.Graphics.DrawImageUnscaled(img, p1);
+                                        // The job is drawn at its size on the table, turned with the file by the RIP
+                                        bool turned = printjob.rotationAngle == 90 || printjob.rotationAngle == 270;
+                                        int w = (int)((turned ? printjob.Height : printjob.Width) / 2.54 * 100);
+                                        int h = (int)((turned ? printjob.Width : printjob.Height) / 2.54 * 100);
+                                        pager.Graphics.DrawImage(img, new System.Drawing.Rectangle(p1.X, p1.Y, w, h));
 
                                         if (UseWatermark)
                                         {

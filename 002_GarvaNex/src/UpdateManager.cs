@@ -240,10 +240,7 @@ namespace GarvaNex
                                     {
                                         result.Add(RemoteUrl + v[1], ProductManager.productPath + "\\" + v[1].Replace("resource/maschere", "").Replace('/', '\\'));
                                     }
-                                    else
-                                    {
-                                        remoteMatchingFiles.Add(v[1].ToLower());
-                                    }
+                                    remoteMatchingFiles.Add(v[1].ToLower());
                                 }
                             }
                         }
@@ -301,10 +298,7 @@ namespace GarvaNex
                                     {
                                         result.Add(RemoteUrl + v[1], GraphicsManager.graphicsPath + "\\" + v[1].Replace("resource/clipart", "").Replace('/', '\\'));
                                     }
-                                    else
-                                    {
-                                        remoteMatchingFiles.Add(v[1].ToLower());
-                                    }
+                                    remoteMatchingFiles.Add(v[1].ToLower());
                                 }
                             }
                         }
@@ -360,10 +354,7 @@ namespace GarvaNex
                                     {
                                         result.Add(RemoteUrl + v[1], TemplateManager.graphicsPath + "\\" + v[1].Replace("resource/templates", "").Replace('/', '\\'));
                                     }
-                                    else
-                                    {
-                                        remoteMatchingFiles.Add(v[1].ToLower());
-                                    }
+                                    remoteMatchingFiles.Add(v[1].ToLower());
                                 }
                             }
                         }
@@ -419,10 +410,7 @@ namespace GarvaNex
                                     {
                                         result.Add(RemoteUrl + v[1], OpacityManager.graphicsPath + "\\" + v[1].Replace("resource/opacity", "").Replace('/', '\\'));
                                     }
-                                    else
-                                    {
-                                        remoteMatchingFiles.Add(v[1].ToLower());
-                                    }
+                                    remoteMatchingFiles.Add(v[1].ToLower());
                                 }
                             }
                         }
@@ -496,10 +484,7 @@ namespace GarvaNex
                                 {
                                     result.Add(RemoteUrl + v[1], PrinterManager.colorProfilesDir + "\\" + v[1].Replace(basedir, "").Replace('/', '\\'));
                                 }
-                                else
-                                {
-                                    remoteMatchingFiles.Add(v[1].ToLower());
-                                }
+                                remoteMatchingFiles.Add(v[1].ToLower());
                             }
                         }
                     }
