@@ -69,7 +69,7 @@ namespace Bukimedia.PrestaSharp.Factories
             if (!String.IsNullOrEmpty(limit)) query.Add("limit=" + Uri.EscapeDataString(limit));
             return Get("orders", String.Join("&", query)).Descendants("order").Select(o => new order()
             {
-                id = long.TryParse((string)o.Element("id") ?? (string)o.Attribute("id"), out long id) ? id : (long?)null,
+                id = long.TryParse((string)o.Element("id"), out long id) ? id : (long?)null,
                 reference = (string)o.Element("reference")
             }).ToList();
         }
@@ -81,7 +81,7 @@ namespace Bukimedia.PrestaSharp.Factories
 
         public List<long> GetIds()
         {
-            return Get("products", "").Descendants("product").Select(p => long.Parse((string)p.Attribute("id") ?? (string)p.Element("id"))).ToList();
+            return Get("products", "").Descendants("product").Select(p => long.Parse((string)p.Attribute("id"))).ToList();
         }
     }
 }

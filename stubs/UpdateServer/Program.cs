@@ -74,7 +74,7 @@ static class Program
             SendFile(context, Local(path.Substring(resource + 1)));
         else if (name == "ver.php")
             Version(context);
-        else if (name == "productadditional.php" || name == "productadditionalpro.php")
+        else if (name == "productadditionalpro.php")
             ProductAdditional(context);
         else if (name == "downloadorder.php")
             DownloadOrder(context);
@@ -166,9 +166,9 @@ static class Program
     }
 
     /// <summary>
-    /// The PrestaShop webservice of the shop whose folder is the key: orders (filter[field]=[value],
-    /// sort=[field_ASC|DESC] by the folder's time for date_add, limit) and product ids. It asks
-    /// for basic authentication, as the webservice does.
+    /// The PrestaShop webservice of the shop whose folder is the key: orders (sort=[date_add_ASC]
+    /// by the folder's time, limit) and product ids. It asks for basic authentication, as the
+    /// webservice does.
     /// </summary>
     static void Webservice(HttpListenerContext context, string key, string resource)
     {
@@ -195,14 +195,7 @@ static class Program
                 .Where(o => o.parts.Length == 2 && long.TryParse(o.parts[0], out _))
                 .Select(o => new { id = o.parts[0], reference = o.parts[1], date = Directory.GetCreationTimeUtc(o.dir) });
             var query = context.Request.QueryString;
-            foreach (string k in query.AllKeys.Where(k => k != null && k.StartsWith("filter[") && k.EndsWith("]")))
-            {
-                string field = k.Substring(7, k.Length - 8), value = query[k].Trim('[', ']');
-                orders = orders.Where(o => (field == "id" ? o.id : field == "reference" ? o.reference : null) == value);
-            }
-            string sort = (query["sort"] ?? "").Trim('[', ']');
-            if (sort.StartsWith("date_add")) orders = sort.EndsWith("_DESC") ? orders.OrderByDescending(o => o.date) : orders.OrderBy(o => o.date);
-            if (sort.StartsWith("id_")) orders = sort.EndsWith("_DESC") ? orders.OrderByDescending(o => long.Parse(o.id)) : orders.OrderBy(o => long.Parse(o.id));
+            if ((query["sort"] ?? "").Trim('[', ']') == "date_add_ASC") orders = orders.OrderBy(o => o.date);
             if (int.TryParse(query["limit"], out int limit)) orders = orders.Take(limit);
             list = new XElement("orders", orders.Select(o => new XElement("order", new XElement("id", o.id), new XElement("reference", o.reference))));
         }
