@@ -85,14 +85,15 @@ namespace MelraRen.BookEditor.Controls.CS
             set
             {
                 layerMask = value;
-                foreach (FrameworkElement k in this.Children.OfType<FrameworkElement>().Where(k => k.Name.ToLower().StartsWith("masklayer")).ToList())
+                foreach (FrameworkElement k in this.Children.OfType<FrameworkElement>().Where(c => c.Name.ToLower().StartsWith("masklayer")).ToList())
                     this.Children.Remove(k);
                 mLay = null;
                 if (value == null) return;
                 mLay = new Image() { Name = "masklayer", Source = value, Stretch = Stretch.Fill, Width = this.Width, Height = this.Height, IsHitTestVisible = false };
                 Canvas.SetLeft(mLay, 0);
                 Canvas.SetTop(mLay, 0);
-                if (SourceFile(value) != null) SetImageUri(mLay, SourceFile(value));
+                string file = SourceFile(value);
+                if (file != null) SetImageUri(mLay, file);
                 this.Children.Add(mLay);
             }
         }
@@ -265,7 +266,8 @@ namespace MelraRen.BookEditor.Controls.CS
             Canvas.SetLeft(panel, (this.Width - panel.Width) / 2);
             Canvas.SetTop(panel, (this.Height - panel.Height) / 2);
             ResetImagePos(img, panel);
-            if (SourceFile(source) != null) SetImageUri(panel, SourceFile(source));
+            string file = SourceFile(source);
+            if (file != null) SetImageUri(panel, file);
             this.Children.Add(panel);
             _haschanged = true;
         }
