@@ -68,6 +68,10 @@ namespace GarvaNex.Tests
             Assert.Equal(150, result.Density.X, 1);
             Assert.Equal(30u, result.Width);
             Assert.Equal("sRGB", result.GetColorProfile()?.ColorSpace.ToString());
+            // A jpg written over its own source, under a dest with another extension, is kept
+            Assert.True(Utility.Resample(src, Path.Combine(dir, "in.png"), 120));
+            using var kept = new MagickImage(src);
+            Assert.Equal(120, kept.Density.X, 1);
         }
 
         [Fact]
@@ -79,6 +83,12 @@ namespace GarvaNex.Tests
             Utility.CalculateInkCoverage(Make("black.png", 4, 4, new MagickColor("#010000")), ref c, ref m, ref y, ref k, ref total);
             Assert.InRange(k, 0.8, 1.0);
             Assert.InRange(total, 2.0, 4.0);
+            Assert.Equal(c + m + y + k, total, 6);
+            string gray = Path.Combine(dir, "gray.png");
+            using (var img = new MagickImage(new MagickColor("#404040"), 4, 4) { ColorType = ColorType.Grayscale })
+                img.Write(gray);
+            Utility.CalculateInkCoverage(gray, ref c, ref m, ref y, ref k, ref total);
+            Assert.InRange(k, 0.3, 1.0);
             Assert.Equal(c + m + y + k, total, 6);
         }
     }

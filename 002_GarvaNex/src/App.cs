@@ -52,10 +52,9 @@ namespace GarvaNex
                                 string fileicon = line.ToLower().Replace("icon=", "").Trim();
                                 if (File.Exists(fileicon))
                                 {
-                                    // Uri without a UriKind expects an absolute path. A relative
-                                    // one throws, the catch below swallows it, and the result
-                                    // stays null.
-                                    iconSource = new BitmapImage(new Uri(fileicon));
+                                    // A relative path is taken from the working directory, as
+                                    // File.Exists takes it.
+                                    iconSource = new BitmapImage(new Uri(Path.GetFullPath(fileicon)));
                                 }
                                 else
                                 {
@@ -317,6 +316,7 @@ namespace GarvaNex
                 _mutex = null;
                 ActivateOtherWindow();
                 Application.Current.Shutdown();
+                return;
             }
 
             // Exception handler

@@ -189,11 +189,9 @@ namespace GarvaNex
                         
                         double imageAspect = (double)cp.PixelWidth / (double)cp.PixelHeight;
 
+                        // Target height in pixels over the crop's. For example, 24 cm at 200 DPI is
+                        // 1889.8 px, and a 945 px crop gives 2.0.
                         double resizeAmount = ((default_piece_height+border*2)) / 2.54 * RenderingDPI / cp.PixelHeight;
-                        // Target height in pixels, scaled up by 1/defaultScaling. For example, 24
-                        // cm at 200 DPI is 1889.8 px, and a 945 px crop gives 2.0.
-                        resizeAmount = 1.0 / defaultScaling;
-                        resizeAmount *= ((default_piece_height+border*2)) / 2.54 * RenderingDPI / cp.PixelHeight;
 
                         TransformedBitmap tb = new TransformedBitmap((BitmapSource)cp, new ScaleTransform(resizeAmount, resizeAmount));
                         JpegBitmapEncoder encoder = new JpegBitmapEncoder();

@@ -55,9 +55,8 @@ namespace GarvaNex
         }
         private static void saveCoda(ref CodaStampa obj, string fileName, XmlSerializer ser)
         {
-            System.IO.FileStream f = new System.IO.FileStream(ripDir + "\\" + fileName, System.IO.FileMode.Create);
-            ser.Serialize(f, obj);
-            f.Close();
+            using (System.IO.FileStream f = new System.IO.FileStream(ripDir + "\\" + fileName, System.IO.FileMode.Create))
+                ser.Serialize(f, obj);
         }
         /// <summary>
         /// ref lets the loaded object replace the static field itself.
@@ -66,9 +65,8 @@ namespace GarvaNex
         {
             if (System.IO.File.Exists(ripDir + "\\" + fileName))
             {
-                System.IO.FileStream f = new System.IO.FileStream(ripDir + "\\" + fileName, System.IO.FileMode.Open);
-                obj = (CodaStampa)ser.Deserialize(f);
-                f.Close();
+                using (System.IO.FileStream f = new System.IO.FileStream(ripDir + "\\" + fileName, System.IO.FileMode.Open))
+                    obj = (CodaStampa)ser.Deserialize(f);
             }
         }
     }

@@ -29,7 +29,7 @@ namespace GarvaNex
                         (value as System.Windows.Window).Title = TranslationService.CurrentTranslator.GetString((value as System.Windows.Window).Title);
                         break;
                     case "Button":
-                        if ((value as System.Windows.Controls.Button).Content as string != "" && ButtonExtensions.GetDontTranslate(value as System.Windows.Controls.Button) != true)
+                        if (!string.IsNullOrEmpty((value as System.Windows.Controls.Button).Content as string) && ButtonExtensions.GetDontTranslate(value as System.Windows.Controls.Button) != true)
                         {
                             System.Windows.Controls.Button b = value as System.Windows.Controls.Button;
                             System.Windows.Controls.TextBlock txt = new System.Windows.Controls.TextBlock();
@@ -39,7 +39,7 @@ namespace GarvaNex
                         }
                         break;
                     case "RepeatButton":
-                        if ((value as System.Windows.Controls.Primitives.RepeatButton).Content as string != "")
+                        if (!string.IsNullOrEmpty((value as System.Windows.Controls.Primitives.RepeatButton).Content as string))
                         {
                             (value as System.Windows.Controls.Primitives.RepeatButton).Content = TranslationService.CurrentTranslator.GetString((value as System.Windows.Controls.Primitives.RepeatButton).Content as string);
                         }
@@ -58,10 +58,12 @@ namespace GarvaNex
                         }
                         break;
                     case "TabItem":
-                        (value as System.Windows.Controls.TabItem).Header = TranslationService.CurrentTranslator.GetString((value as System.Windows.Controls.TabItem).Header as string);
+                        if ((value as System.Windows.Controls.TabItem).Header is string)
+                            (value as System.Windows.Controls.TabItem).Header = TranslationService.CurrentTranslator.GetString((value as System.Windows.Controls.TabItem).Header as string);
                         break;
                     case "MenuItem":
-                        (value as System.Windows.Controls.MenuItem).Header = TranslationService.CurrentTranslator.GetString((value as System.Windows.Controls.MenuItem).Header as string);
+                        if ((value as System.Windows.Controls.MenuItem).Header is string)
+                            (value as System.Windows.Controls.MenuItem).Header = TranslationService.CurrentTranslator.GetString((value as System.Windows.Controls.MenuItem).Header as string);
                         break;
                 }
             }

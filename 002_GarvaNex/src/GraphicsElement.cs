@@ -51,14 +51,14 @@ namespace GarvaNex
                         ms = filecrypt.DecryptFile(this.maskFilePath);
                     else
                     {
-                        ms = new FileStream(this.maskFilePath, FileMode.Open);
+                        ms = new FileStream(this.maskFilePath, FileMode.Open, FileAccess.Read);
                     }
 
                     ms.Seek(0, SeekOrigin.Begin);
                     string pathM = GraphicsManager.tempPath + "\\" + DateTime.Now.ToString("hhmmss") + Name + ".png";
-                    FileStream outStreamM = new FileStream(pathM, FileMode.Create);
-                    ms.CopyTo(outStreamM);
-                    outStreamM.Close();
+                    using (ms)
+                    using (FileStream outStreamM = new FileStream(pathM, FileMode.Create))
+                        ms.CopyTo(outStreamM);
 
                     BitmapImage Mask = new BitmapImage();
                     Mask.BeginInit();
@@ -158,6 +158,11 @@ namespace GarvaNex
                                     //Display the new image when it's ready
                                     if (PropertyChanged != null)
                                         PropertyChanged(this, new PropertyChangedEventArgs("Preview"));
+                                }
+                                else
+                                {
+                                    this._loadedImage = GraphicsManager.ImageCache[this.previewFilePath];
+                                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Preview"));
                                 }
 
                             }), System.Windows.Threading.DispatcherPriority.Background);

@@ -53,7 +53,7 @@ namespace GarvaNex
 
                     try
                     {
-                        Directory.Delete(directory, true);
+                        Directory.Delete(directory, false);
                     }
                     catch {};
                 }
@@ -98,7 +98,7 @@ namespace GarvaNex
         {
             List<GraphicsElement> gElements = new List<GraphicsElement>();
 
-            string category = GetCategories()?[categoryIndex];
+            string category = GetCategories().Count > 0 ? GetCategories()[categoryIndex] : "";
 
             foreach (string file in Directory.GetFiles(graphicsPath + "\\" + category,"*.jpg" ).Union(Directory.GetFiles(graphicsPath + "\\" + category, "*.png")))
             {

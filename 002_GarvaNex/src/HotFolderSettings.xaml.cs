@@ -83,7 +83,7 @@ namespace GarvaNex
 
                 try
                 {
-                    ProductFactory pf = new ProductFactory("http://www.zenrovo.example/" + password.Text + "/api", username.Text, "");
+                    ProductFactory pf = new ProductFactory("https://www.zenrovo.example/" + password.Text + "/api", username.Text, "");
                     if (pf.GetIds().Count > 0)
                     {
                         love = true;

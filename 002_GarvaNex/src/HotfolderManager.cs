@@ -80,16 +80,14 @@ namespace GarvaNex
                 {
                     if (File.Exists(CodaManager.ripDir + "\\zenrovo.localdb.dat"))
                     {
-                        FileStream fs = new FileStream(CodaManager.ripDir + "\\zenrovo.localdb.dat", FileMode.Open);
-                        downloadedIDs = (DownloadedOrders)serializer.Deserialize(fs);
-                        fs.Close();
-                        fs.Dispose();
+                        using (FileStream fs = new FileStream(CodaManager.ripDir + "\\zenrovo.localdb.dat", FileMode.Open))
+                            downloadedIDs = (DownloadedOrders)serializer.Deserialize(fs);
                     }
                 }
-                catch { }
+                catch { return; }
 
                 string path = current.path + "\\" + DateTime.Now.ToString("yyyy_MM_dd__HH_mm_ss");
-                OrderFactory orderFactory = new OrderFactory("http://www.zenrovo.example/" + current.encryptedPassword + "/api", current.encryptedUser, "");
+                OrderFactory orderFactory = new OrderFactory("https://www.zenrovo.example/" + current.encryptedPassword + "/api", current.encryptedUser, "");
                 var filter = new Dictionary<string, string>(); // empty filter, optional
                 // get all orders
                 foreach (order o in orderFactory.GetByFilter(filter, "date_add_ASC", "1000"))
@@ -99,7 +97,7 @@ namespace GarvaNex
                     if (!downloadedIDs.Items.Contains(OrderID))
                     {
                         string Prefix = ref_ + "_";
-                        string eachFile = client.DownloadString("http://www.zenrovo.example/downloadOrder.php?order_reference=" + OrderID);
+                        string eachFile = client.DownloadString("https://www.zenrovo.example/downloadOrder.php?order_reference=" + OrderID);
                         var files = eachFile.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
                         bool allMaskExported = false;
                         int i = 0;
@@ -120,16 +118,14 @@ namespace GarvaNex
                                     Directory.CreateDirectory(path);
                                 }
 
-                                client.DownloadFile("http://www.zenrovo.example/downloadOrder.php?order_file=" + f, target);
+                                client.DownloadFile("https://www.zenrovo.example/downloadOrder.php?order_file=" + f, target);
+                                i++;
 
                                 // make thumbnail
                                 try
                                 {
                                     string p = path + "\\" + Prefix + fileName;
-                                    if (ImagingWrapper.Utility.Resample(p, p, 200, true, true))
-                                    {
-                                        i++;
-                                    }
+                                    ImagingWrapper.Utility.Resample(p, p, 200, true, true);
                                 }
                                 catch
                                 {

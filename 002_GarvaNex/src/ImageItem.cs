@@ -306,8 +306,8 @@ namespace GarvaNex
         {
             if (reader.Read())
             {
-                if (reader.LocalName == "RealWidth") SetRealWidth(this, Double.Parse(reader.ReadInnerXml()));
                 if (reader.LocalName == "RealHeight") SetRealHeight(this, Double.Parse(reader.ReadInnerXml()));
+                if (reader.LocalName == "RealWidth") SetRealWidth(this, Double.Parse(reader.ReadInnerXml()));
                 if (reader.LocalName == "JobName") JobName = reader.ReadInnerXml();
                 if (reader.LocalName == "rotationAngle") rotationAngle = Double.Parse(reader.ReadInnerXml());
                 // Assigning SourceFile runs its setter, which reloads the bitmap and resets
@@ -317,6 +317,7 @@ namespace GarvaNex
                 if (reader.LocalName == "Height") this.Height = Double.Parse(reader.ReadInnerXml());
                 if (reader.LocalName == "Left") Canvas.SetLeft(this, Double.Parse(reader.ReadInnerXml()));
                 if (reader.LocalName == "Top") Canvas.SetTop(this, Double.Parse(reader.ReadInnerXml()));
+                reader.ReadEndElement();
             }
             else
             {

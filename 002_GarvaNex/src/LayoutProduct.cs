@@ -51,7 +51,7 @@ namespace GarvaNex
                     }
                     else
                     {
-                        Mstream = new FileStream(maskFilePath, FileMode.Open);
+                        Mstream = new FileStream(maskFilePath, FileMode.Open, FileAccess.Read);
                     }
 
                     // Rewinds so the copy starts at the first byte, whatever position the stream
@@ -65,9 +65,9 @@ namespace GarvaNex
                     // each other's temp file.
                     string maskFile = ProductManager.tempPath + "\\" + Name + ".png";
 
-                    FileStream fsM = new FileStream(maskFile, FileMode.Create);
-                    Mstream.CopyTo(fsM);
-                    fsM.Close();
+                    using (Mstream)
+                    using (FileStream fsM = new FileStream(maskFile, FileMode.Create))
+                        Mstream.CopyTo(fsM);
 
                     BitmapImage image2 = new BitmapImage();
                     image2.BeginInit();
@@ -173,7 +173,7 @@ namespace GarvaNex
                                 }
                                 else
                                 {
-                                    previewStream = new FileStream(previewFilePath, FileMode.Open);
+                                    previewStream = new FileStream(previewFilePath, FileMode.Open, FileAccess.Read);
                                 }
 
                                 previewStream.Seek(0, SeekOrigin.Begin);
@@ -191,6 +191,7 @@ namespace GarvaNex
                             }
                             catch
                             {
+                                previewStream?.Close();
                             }
                         }
                     }

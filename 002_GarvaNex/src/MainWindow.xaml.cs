@@ -1007,7 +1007,7 @@ namespace GarvaNex
                         {
                             dynamic psdFile = new Photoshop.PsdFile(dialog.FileName);
                             System.Drawing.Bitmap b = psdFile.CompositImage.Clone();
-                            string newFile = SettingsManager.TempDir + "\\temp_psd_image_" + System.DateTime.Now.ToString("hhMMss") + ".png";
+                            string newFile = SettingsManager.TempDir + "\\temp_psd_image_" + System.DateTime.Now.ToString("HHmmss") + ".png";
                             b.Save(newFile, System.Drawing.Imaging.ImageFormat.Png);
                             psdFile.Dispose();
                             psdFile = null;
@@ -1227,6 +1227,7 @@ namespace GarvaNex
                 {
                     file = dlg.FileName;
                 }
+                else return;
             }
             else
             {
@@ -1446,7 +1447,7 @@ namespace GarvaNex
                     {
                         dynamic psdFile = new Photoshop.PsdFile(dialog.FileName);
                         System.Drawing.Bitmap b = psdFile.CompositImage.Clone();
-                        string newFile = SettingsManager.TempDir + "\\temp_psd_image_" + System.DateTime.Now.ToString("hhMMss") + ".png";
+                        string newFile = SettingsManager.TempDir + "\\temp_psd_image_" + System.DateTime.Now.ToString("HHmmss") + ".png";
                         b.Save(newFile, System.Drawing.Imaging.ImageFormat.Png);
                         psdFile.Dispose();
                         psdFile = null;
@@ -2670,7 +2671,11 @@ namespace GarvaNex
                 ms.CopyTo(fs);
                 fs.Close();
 
-                filecrypt.EncryptFile(dlg.FileName + ".tmp", dlg.FileName);
+                if (!filecrypt.EncryptFile(dlg.FileName + ".tmp", dlg.FileName))
+                {
+                    MessageBox.Show(translator.GetString("Impossibile salvare il file."), "", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
+                    return;
+                }
 
                 File.Delete(dlg.FileName + ".tmp");
 

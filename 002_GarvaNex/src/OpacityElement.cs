@@ -33,7 +33,7 @@ namespace GarvaNex
                     if (filecrypt.IsEncrypted(maskFilePath))
                         ms = filecrypt.DecryptFile(maskFilePath);
                     else
-                        ms = new System.IO.FileStream(maskFilePath, System.IO.FileMode.Open);
+                        ms = new System.IO.FileStream(maskFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
                     // Rewinds the stream so CopyTo writes the whole image, whatever position the
                     // returned stream is at.
@@ -41,9 +41,9 @@ namespace GarvaNex
 
                     // The mask is written out as a temp PNG and then loaded from that file by URI.
                     string temp = OpacityManager.tempPath + @"\" + DateTime.Now.ToString("hhmmss") + Name + ".png";
-                    System.IO.FileStream fs = new System.IO.FileStream(temp, System.IO.FileMode.Create);
-                    ms.CopyTo(fs);
-                    fs.Close();
+                    using (ms)
+                    using (System.IO.FileStream fs = new System.IO.FileStream(temp, System.IO.FileMode.Create))
+                        ms.CopyTo(fs);
 
                     var tmp = new BitmapImage();
                     tmp.BeginInit();
@@ -140,6 +140,11 @@ namespace GarvaNex
 
                                         _loadedImage = tmp;
                                         OpacityManager.ImageCache.Add(previewFilePath, _loadedImage);
+                                        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Preview"));
+                                    }
+                                    else
+                                    {
+                                        _loadedImage = OpacityManager.ImageCache[previewFilePath];
                                         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Preview"));
                                     }
                                 }

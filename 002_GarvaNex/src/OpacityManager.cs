@@ -76,8 +76,8 @@ namespace GarvaNex
         }
 
         /// <summary>
-        /// Categories are subfolders of graphicsPath. A folder with no files directly inside is
-        /// deleted with its subfolders, and a failed delete is ignored, so a category without files
+        /// Categories are subfolders of graphicsPath. An empty folder is deleted; one holding only
+        /// subfolders fails to delete, and the failure is ignored, so a category without files
         /// is never listed. With a translator the names may no longer match folder names, so
         /// path-building callers call this without one.
         /// </summary>
@@ -90,7 +90,7 @@ namespace GarvaNex
                 {
                     try
                     {
-                        Directory.Delete(item, true);
+                        Directory.Delete(item, false);
                     }
                     catch
                     {
@@ -143,13 +143,14 @@ namespace GarvaNex
         
         /// <summary>
         /// categoryIndex is a position in the untranslated category list at call time; an index
-        /// past the end throws ArgumentOutOfRangeException. Only Name is translated; file paths
+        /// past the end throws ArgumentOutOfRangeException; with no categories, graphicsPath itself
+        /// is read. Only Name is translated; file paths
         /// keep the folder names.
         /// </summary>
         public static List<OpacityElement> GetGraphics (i18n translator=null, int categoryIndex=0)
         {
             List<OpacityElement> result = new List<OpacityElement>();
-            string category = GetCategories()?[categoryIndex];
+            string category = GetCategories().Count > 0 ? GetCategories()[categoryIndex] : "";
 
             
             foreach (string file in Directory.GetFiles(graphicsPath + "\\" + category, "*.jpg").Union(Directory.GetFiles(graphicsPath + "\\" + category, "*.png")))

@@ -371,8 +371,8 @@ namespace GarvaNex
             if (t != null)
             {
                 t.coda = c;
-                // A worker already running this queue only gets its coda set again; it is not
-                // restarted, and jobs added meanwhile are picked up by its own loops.
+                // A worker already running this queue only gets its coda set again; jobs added
+                // meanwhile are picked up by its own loops, or by the new run it starts on completing.
                 if (t.IsBusy == false)
                     t.RunWorkerAsync();
             }
@@ -412,7 +412,10 @@ namespace GarvaNex
 
         private static void WorkCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            
+            // Jobs added while the run was past its loops start a new run
+            WorkerThread w = sender as WorkerThread;
+            if (e.Error == null && e.Result != null && !w.CancellationPending && w.coda.Lavori.Any(lav => !lav.ProcessedSuccess || !lav.InPrintQueue))
+                w.RunWorkerAsync();
         }
 
         /// <summary>
@@ -515,7 +518,7 @@ namespace GarvaNex
                         }
                         if ( File.Exists(outputFileName)) job.montageFile = outputFileName;
                         job.ProcessedSuccess = true;
-                        cur.ReportProgress((int)Math.Round((double)(totalJobs - cod.Lavori.Count) / (double)totalJobs * 100, 0));
+                        cur.ReportProgress((int)Math.Round((double)cod.Lavori.Count(lav => lav.ProcessedSuccess) / (double)totalJobs * 100, 0));
                         UIDispatcher?.Invoke((Action)(() =>
                         {
                             job.ShortStatus = "[RIP OK]";
@@ -687,7 +690,7 @@ namespace GarvaNex
                         pg.Print();
 
                     }
-
+                    e.Result = true;
 
 
                 }

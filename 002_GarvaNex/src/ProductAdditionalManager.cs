@@ -127,7 +127,7 @@ namespace GarvaNex
                         result = true;
                     }
                 }
-                catch { }
+                catch { result = _localFound; }
 
             }
             else

@@ -116,7 +116,7 @@ namespace GarvaNex
              {
                 foreach (var productFile in Directory.GetFiles(productPath + "\\" + category, "*.jpg"))
                 {
-                    var maskFilePath = File.Exists(productFile.Replace(".jpg", ".png")) ? productFile.Replace(".jpg", ".png") : "";
+                    var maskFilePath = File.Exists(Path.ChangeExtension(productFile, ".png")) ? Path.ChangeExtension(productFile, ".png") : "";
                     // The display image sits next to the mask with a "display." prefix. For
                     // example, "Cards\A.png" gives "Cards\display.A.png".
                     var displayFilePath = maskFilePath != "" ? Path.GetDirectoryName(maskFilePath) + "\\display." + Path.GetFileName(maskFilePath) : "";
@@ -178,9 +178,10 @@ namespace GarvaNex
                 // skipped silently.
                 foreach (var productFile in Directory.GetFiles(productPath + "\\" + categoryName, "*.cld")) //carica i file CLD
                 {
+                    FileStream file = null;
                     try
                     {
-                        var file = new FileStream(productFile, FileMode.Open, FileAccess.Read, FileShare.None);
+                        file = new FileStream(productFile, FileMode.Open, FileAccess.Read, FileShare.None);
                         var zip = new System.IO.Compression.ZipArchive(file, System.IO.Compression.ZipArchiveMode.Read);
 
                         string cldFileName = "";
@@ -222,6 +223,7 @@ namespace GarvaNex
                     }
                     catch
                     {
+                        file?.Close();
                     }
                 }
             }
@@ -231,7 +233,7 @@ namespace GarvaNex
                 foreach (var productFile in Directory.GetFiles(productPath + "\\" + categoryName, "*.jpg")) //carica i prodotti
                 {
                     var layoutProduct = new LayoutProduct();
-                    layoutProduct.maskFilePath = File.Exists(productFile.Replace(".jpg", ".png")) ? productFile.Replace(".jpg", ".png") : "";
+                    layoutProduct.maskFilePath = File.Exists(Path.ChangeExtension(productFile, ".png")) ? Path.ChangeExtension(productFile, ".png") : "";
                     var displayFilePath = layoutProduct.maskFilePath != "" ? Path.GetDirectoryName(layoutProduct.maskFilePath) + "\\display." + Path.GetFileName(layoutProduct.maskFilePath) : "";
                     layoutProduct.displayFilePath = File.Exists(displayFilePath) ? displayFilePath : "";
                     layoutProduct.previewFilePath = productFile;

@@ -150,7 +150,7 @@ DependencyProperty.RegisterAttached("ZoomFactor",
             if (verticalViewer != null)
             {
                 verticalViewer.ScrollToVerticalOffset(VerticalOffset);
-                verticalViewer.InvalidateVisual();
+                (verticalViewer.Content as UIElement)?.InvalidateVisual();
             }
             RulerScrollViewer sender2 = this;
             // Content must be a FrameworkElement; the cast throws otherwise.
@@ -339,11 +339,11 @@ DependencyProperty.RegisterAttached("ZoomFactor",
             // Below zoom 1, tick i is kept only when i * unit is a multiple of step. For example,
             // unit 20 at zoom 0.3 gives step 160, so ticks 0, 8, 16 and so on are drawn.
             double step = RulerScrollViewer.GetRulerHorizontalCentimeters(sv);
-            if (zoomFactor >= 0.1 && zoomFactor < 0.2) step *= 10;
+            if (zoomFactor < 0.2) step *= 10;
             if (zoomFactor >= 0.2 && zoomFactor < 0.4) step *= 8;
-            if (zoomFactor > 0.4 && zoomFactor < 0.6) step *= 6;
-            if (zoomFactor > 0.6 && zoomFactor < 0.8) step *= 4;
-            if (zoomFactor > 0.8 && zoomFactor < 1) step *= 2;
+            if (zoomFactor >= 0.4 && zoomFactor < 0.6) step *= 6;
+            if (zoomFactor >= 0.6 && zoomFactor < 0.8) step *= 4;
+            if (zoomFactor >= 0.8 && zoomFactor < 1) step *= 2;
             // i is the unit number printed next to the tick.
             for (int i = 0; i < this.ActualWidth / offset; i++)
             {
@@ -404,11 +404,11 @@ DependencyProperty.RegisterAttached("ZoomFactor",
 
 
             double step = RulerScrollViewer.GetRulerVerticalCentimeters(sv);
-            if (zoomFactor >= 0.1 && zoomFactor < 0.2) step *= 10;
+            if (zoomFactor < 0.2) step *= 10;
             if (zoomFactor >= 0.2 && zoomFactor < 0.4) step *= 8;
-            if (zoomFactor > 0.4 && zoomFactor < 0.6) step *= 6;
-            if (zoomFactor > 0.6 && zoomFactor < 0.8) step *= 4;
-            if (zoomFactor > 0.8 && zoomFactor < 1) step *= 2;
+            if (zoomFactor >= 0.4 && zoomFactor < 0.6) step *= 6;
+            if (zoomFactor >= 0.6 && zoomFactor < 0.8) step *= 4;
+            if (zoomFactor >= 0.8 && zoomFactor < 1) step *= 2;
             // Only ticks within 30 units of the visible band from VerticalOffset to VerticalOffset
             // + ViewportHeight are drawn. This limits the text objects built on each render.
             double top = sv.VerticalOffset;

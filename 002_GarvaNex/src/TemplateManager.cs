@@ -66,13 +66,13 @@ namespace GarvaNex
             List<string> res = new List<string>();
             foreach (string folder in Directory.GetDirectories(graphicsPath))
             {
-                // Side effect: a category folder with no files directly inside is deleted. That
-                // includes one holding only subfolders, which are removed with it.
+                // Side effect: an empty category folder is deleted. One holding only subfolders
+                // fails to delete and is left out of the list.
                 if (Directory.GetFiles(folder).Length == 0)
                 {
                     try
                     {
-                        Directory.Delete(folder, true);
+                        Directory.Delete(folder, false);
                     }
                     catch
                     { }
@@ -118,9 +118,10 @@ namespace GarvaNex
         public static List<TemplatesElement> GetGraphics(BelroTor.i18n translator = null, int categoryIndex = 0)
         {
             List<TemplatesElement> response = new List<TemplatesElement>();
-            // categoryIndex must be below the number of categories or the indexer throws. Order
-            // follows Directory.GetDirectories after empty folders are dropped.
-            string category = TemplateManager.GetCategories()?[categoryIndex];
+            // categoryIndex must be below the number of categories or the indexer throws; with
+            // none, graphicsPath itself is read. Order follows Directory.GetDirectories after empty
+            // folders are dropped.
+            string category = TemplateManager.GetCategories().Count > 0 ? TemplateManager.GetCategories()[categoryIndex] : "";
 
             foreach (string m in Directory.GetFiles(graphicsPath + "\\" + category, "*.jpg").Union(Directory.GetFiles(graphicsPath + "\\" + category, "*.png")))
             {

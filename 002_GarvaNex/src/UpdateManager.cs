@@ -23,7 +23,7 @@ namespace GarvaNex
         {
             get
             {
-                string result = "http://updates.example/zalrorio/update/";
+                string result = "https://updates.example/zalrorio/update/";
 
                 if (File.Exists(updatePath + "Install.ini"))
                 {
@@ -37,7 +37,7 @@ namespace GarvaNex
                             {
                                 if (line.ToLower().StartsWith("remoteurl="))
                                 {
-                                    result = line.ToLower().Replace("remoteurl=", "").Trim();
+                                    result = line.Substring("remoteurl=".Length).Trim();
                                 }
                             }
                         }
@@ -61,7 +61,7 @@ namespace GarvaNex
         public static string SoftwareUrl {
             get
             {
-                string result = "http://updates.example/zalrorio/updatev3/";
+                string result = "https://updates.example/zalrorio/updatev3/";
 
                 if (File.Exists(updatePath + "Install.ini"))
                 {
@@ -75,7 +75,7 @@ namespace GarvaNex
                             {
                                 if (line.ToLower().StartsWith("softwareurl="))
                                 {
-                                    result = line.ToLower().Replace("softwareurl=", "").Trim();
+                                    result = line.Substring("softwareurl=".Length).Trim();
                                 }
                             }
                         }

@@ -29,14 +29,14 @@ namespace GarvaNex {
 
         public static string RemoteUrlBis {
             get {
-                string remoteUrl = "http://www.updates.example/zalrorio/update/";
+                string remoteUrl = "https://www.updates.example/zalrorio/update/";
                 if (File.Exists(updatePath + "Install.ini")) {
                     try {
                         IEnumerable<string> settingsFile = File.ReadLines(updatePath + "Install.ini");
                         foreach (string s in settingsFile) {
                             if (s.Trim() != "") {
                                 if (s.ToLower().StartsWith("remoteurlbis=")) {
-                                    remoteUrl = s.ToLower().Replace("remoteurlbis=", "").Trim();
+                                    remoteUrl = s.Substring("remoteurlbis=".Length).Trim();
                                 }
                             }
                         }

@@ -16,7 +16,7 @@ namespace GarvaNex
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return (value == null || value == (object)"" ? Visibility.Collapsed : Visibility.Visible);
+            return (value == null || "".Equals(value) ? Visibility.Collapsed : Visibility.Visible);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -23,7 +23,7 @@ namespace GarvaNex
             //Declare streams for reading and writing
             FileStream fsCrypt = null;
             try {
-                fsCrypt = new FileStream(inputFile, FileMode.Open);
+                fsCrypt = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
 
                 //Declare a cipher "instance"
                 RijndaelManaged RMCrypto = new RijndaelManaged();
@@ -88,7 +88,7 @@ namespace GarvaNex
 
 
         //This is the function that encrypts the file copying it byte by byte from input to output file
-        public static void EncryptFile(String inputFile , String outputFile)
+        public static bool EncryptFile(String inputFile , String outputFile)
         {
            try
             {
@@ -107,7 +107,7 @@ namespace GarvaNex
                 //  This performs must of the encription on the fly
                 CryptoStream cs = new CryptoStream(fsCrypt, RMCrypto.CreateEncryptor(key, key), CryptoStreamMode.Write);
 
-                FileStream origstream = new FileStream(inputFile, FileMode.Open);
+                FileStream origstream = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
 
                 //it is the first thing we need to write
                 byte[] signature = getencodedsignature();
@@ -124,10 +124,12 @@ namespace GarvaNex
                 origstream.Close();
                 cs.Close();
                 fsCrypt.Close();
+                return true;
             } catch (Exception ex)
             {
                 string error = ex.Message;
                 System.Diagnostics.Debug.WriteLine(error);
+                return false;
             }
 
         }
@@ -144,7 +146,7 @@ namespace GarvaNex
             byte[] key = UE.GetBytes(fileFingerprint);
 
             //Declare streams for reading and writing
-            FileStream fsCrypt = new FileStream(inputFile, FileMode.Open);
+            FileStream fsCrypt = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
 
             //Declare a cipher "instance"
             RijndaelManaged RMCrypto = new RijndaelManaged();
@@ -189,7 +191,7 @@ namespace GarvaNex
             byte[] key = UE.GetBytes(fileFingerprint);
 
             //Declare streams for reading and writing
-            FileStream fsCrypt = new FileStream(inputFile, FileMode.Open);
+            FileStream fsCrypt = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
 
             //Declare a cipher "instance"
             RijndaelManaged RMCrypto = new RijndaelManaged();

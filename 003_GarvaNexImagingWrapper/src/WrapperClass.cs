@@ -136,11 +136,11 @@ namespace GarvaNex.ImagingWrapper
             MagickImage image = null;
             try{
                 image = new MagickImage(source);
-                // This is true only for RGB, sRGB and scRGB images, which go through sRGB into a
-                // CMYK profile so the CMYK channels below exist. Images in other colour spaces are
+                // This is true only for RGB, sRGB, scRGB and gray images, which go through sRGB into
+                // a CMYK profile so the CMYK channels below exist. Images in other colour spaces are
                 // measured as they are.
                 if (!(image.ColorSpace != ColorSpace.RGB && image.ColorSpace != ColorSpace.sRGB)
-                        || image.ColorSpace == ColorSpace.scRGB)
+                        || image.ColorSpace == ColorSpace.scRGB || image.ColorSpace == ColorSpace.Gray)
                 {
                     image.BlackPointCompensation = true;
                     image.SetProfile(ColorProfiles.SRGB);
@@ -191,7 +191,7 @@ namespace GarvaNex.ImagingWrapper
                     image.Alpha(AlphaAction.Remove);
                     // The extension of dest is replaced with .jpg, so the written file can differ
                     // from the path passed in.
-                    image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
+                    image.Write(Path.ChangeExtension(dest, ".jpg"));
                 } else
                     image.Write(dest);
                 image.Dispose();
@@ -209,7 +209,7 @@ namespace GarvaNex.ImagingWrapper
                 if( ForceJpeg ) {
                     image.BackgroundColor = MagickColors.White;
                     image.Alpha(AlphaAction.Remove);
-                    image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
+                    image.Write(Path.ChangeExtension(dest, ".jpg"));
                 } else
                     image.Write(dest);
                 image.Dispose();
@@ -242,7 +242,7 @@ namespace GarvaNex.ImagingWrapper
                     image.Quality = 100;
                     image.BackgroundColor = MagickColors.White;
                     image.Alpha(AlphaAction.Remove);
-                    image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
+                    image.Write(Path.ChangeExtension(dest, ".jpg"));
                 } else
                     image.Write(dest);
                 image.Dispose();
@@ -308,17 +308,17 @@ namespace GarvaNex.ImagingWrapper
             if( ForceJpeg ) {
                 image.BackgroundColor = MagickColors.White;
                 image.Alpha(AlphaAction.Remove);
-                image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
+                image.Write(Path.ChangeExtension(dest, ".jpg"));
             } else
                     image.Write(dest);
             image.Dispose();
             image = null;
-                // With ForceJpeg the source file is removed unless the two path strings are equal.
+                // With ForceJpeg the source file is removed unless it is dest or the file written.
                 // A failed delete still counts as success.
                 if (ForceJpeg)
                 {
                     try {
-                        if( source != dest )
+                        if( source != dest && source != Path.ChangeExtension(dest, ".jpg") )
                             File.Delete(source);
                     } catch {
                     }
@@ -349,7 +349,7 @@ namespace GarvaNex.ImagingWrapper
                 if( ForceJpeg ) {
                     image.BackgroundColor = MagickColors.White;
                     image.Alpha(AlphaAction.Remove);
-                    image.Write(Path.GetDirectoryName(dest) + "\\" +  Path.GetFileNameWithoutExtension(dest) + ".jpg");
+                    image.Write(Path.ChangeExtension(dest, ".jpg"));
                 } else
                     image.Write(dest);
                 image.Dispose();
@@ -357,7 +357,7 @@ namespace GarvaNex.ImagingWrapper
                 if (ForceJpeg)
                 {
                     try {
-                        if( source != dest )
+                        if( source != dest && source != Path.ChangeExtension(dest, ".jpg") )
                             File.Delete(source);
                     } catch {
                     }
@@ -403,7 +403,9 @@ namespace GarvaNex.ImagingWrapper
             get
             {
                 IExifProfile profile = pointer.GetExifProfile();
-                System.Windows.Media.Imaging.BitmapMetadata metadata = new System.Windows.Media.Imaging.BitmapMetadata(profile.Name);
+                if (profile != null) {
+                    System.Windows.Media.Imaging.BitmapMetadata metadata = new System.Windows.Media.Imaging.BitmapMetadata(profile.Name);
+                }
 
                 return base.Metadata;
             }
@@ -516,6 +518,7 @@ namespace GarvaNex.ImagingWrapper
             foreach (MagickImage image in separates)
             {
                 x.Add(image.ToBitmapSource());
+                image.Dispose();
             }
 
             if( asCMYK )
@@ -606,7 +609,7 @@ namespace GarvaNex.ImagingWrapper
         }
 
         public System.Windows.Media.Imaging.BitmapSource Thumbnail(int height = 400) {
-            IMagickImage<byte> thumb = pointer.GetExifProfile().CreateThumbnail();
+            IMagickImage<byte> thumb = pointer.GetExifProfile()?.CreateThumbnail();
             thumb = null;
             if (thumb == null)
             {
@@ -640,7 +643,7 @@ namespace GarvaNex.ImagingWrapper
             get
             {
                 // Lab images are reported as gray formats chosen by bit depth, with Gray16 for
-                // other depths. Every other colour space maps to Pbgra32.
+                // other depths. Every other colour space maps to Bgra32, or Bgr24 without alpha.
                 switch(pointer.ColorSpace) {
                     case ColorSpace.CMY:
                     case ColorSpace.CMYK:
@@ -661,7 +664,7 @@ namespace GarvaNex.ImagingWrapper
                     case ColorSpace.scRGB:
                     case ColorSpace.sRGB:
                     default:
-                        return System.Windows.Media.PixelFormats.Pbgra32;
+                        return pointer.HasAlpha ? System.Windows.Media.PixelFormats.Bgra32 : System.Windows.Media.PixelFormats.Bgr24;
                 }
             }
         }

@@ -9,7 +9,8 @@
 //   shop/<key>/orders/<id>_<reference>/<files>                    orders and their files
 //   shop/<key>/products/<id>                                      product ids
 // Usage: UpdateServer <port> <content folder> [host name ...]
-// It listens on 127.0.0.1 and on each host name given (one that resolves to this machine).
+// It listens on 127.0.0.1 and on each host name given (one that resolves to this machine), over
+// https when the port is 443 (a certificate for the host must be bound to the port).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +41,7 @@ static class Program
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         foreach (string host in args.Skip(2))
-            listener.Prefixes.Add("http://" + host + ":" + port + "/");
+            listener.Prefixes.Add((port == 443 ? "https://" : "http://") + host + ":" + port + "/");
         listener.Start();
         Console.WriteLine("Serving " + root + " on port " + port);
         while (true)

@@ -33,10 +33,11 @@ namespace Photoshop
                // Everything left in the stream is treated as the encoded image.
                byte[] jpegBytes = reader.ReadBytes((int)(reader.BaseStream.Length - reader.BaseStream.Position));
                using (MemoryStream ms = new MemoryStream(jpegBytes))
+               using (System.Drawing.Image decoded = System.Drawing.Image.FromStream(ms))
                {
                   // Image.FromStream needs its stream open for the image's lifetime, so the clone
-                  // detaches the bitmap before the MemoryStream is disposed.
-                  m_thumbnailImage = (Bitmap)System.Drawing.Image.FromStream(ms).Clone();
+                  // detaches the bitmap before the decoded image and the MemoryStream are disposed.
+                  m_thumbnailImage = (Bitmap)decoded.Clone();
                }
             }
             else
