@@ -139,7 +139,8 @@ public static class AutoCorrection
         if (rangeGreen == 0) { minGreen = 0; rangeGreen = 255; }
         if (rangeBlue == 0) { minBlue = 0; rangeBlue = 255; }
 
-        targetImage = new WriteableBitmap(sourceImage);
+        // Written as Bgra32, the four bytes per pixel that PutPixels writes
+        targetImage = new WriteableBitmap(new FormatConvertedBitmap(sourceImage, PixelFormats.Bgra32, null, 0));
 
         for (int x = 0; x < sourceImage.PixelWidth; x++)
             for (int y = 0; y < sourceImage.PixelHeight; y++)
@@ -153,6 +154,7 @@ public static class AutoCorrection
                 newColor[0, 0].Red = newRed;
                 newColor[0, 0].Green = newGreen;
                 newColor[0, 0].Blue = newBlue;
+                newColor[0, 0].Alpha = sourceColors[x, y].Alpha;
 
                 // Writes a single pixel at (x, y).
                 AutoCorrection.PutPixels(targetImage, newColor, x, y);

@@ -66,7 +66,8 @@ namespace MelraRen.BookEditor.Controls.CS
 
             }
 
-            RenderTargetBitmap r = new RenderTargetBitmap((int)dimensioni.Width, (int)dimensioni.Height, dpi, dpi, PixelFormats.Default);
+            // The size is in device-independent units (1/96 inch), so the pixels scale with dpi
+            RenderTargetBitmap r = new RenderTargetBitmap((int)(dimensioni.Width * dpi / 96), (int)(dimensioni.Height * dpi / 96), dpi, dpi, PixelFormats.Default);
             r.Render(drawingVisual);
 
             // A frozen bitmap can be shared across threads and no longer changes.

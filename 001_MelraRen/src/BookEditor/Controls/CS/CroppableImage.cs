@@ -48,6 +48,13 @@ namespace MelraRen.BookEditor.Controls.CS
             base.OnInitialized(e);
         }
 
+        // SourceUpdated is raised only for target-to-source transfers; a set or bound Source comes here
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property == SourceProperty) CroppableImage_SourceUpdated(this, null);
+        }
+
         private void CroppableImage_SourceUpdated(object sender, DataTransferEventArgs e)
         {
             if (Source != null)

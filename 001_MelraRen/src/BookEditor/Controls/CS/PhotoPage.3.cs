@@ -188,6 +188,8 @@ namespace MelraRen.BookEditor.Controls.CS
             // children.
             if (Directory.Exists(photoPath))
             {
+                // Copied file -> its source, so photos with one name from different folders get different copies
+                var copiedFrom = new System.Collections.Generic.Dictionary<string, string>();
                 foreach (XmlNode node in xmldocument.ChildNodes[0].ChildNodes)
                 {
 
@@ -203,14 +205,16 @@ namespace MelraRen.BookEditor.Controls.CS
                                 if (File.Exists(u.LocalPath))
                                 {
                                     String newImgpath = System.IO.Path.Combine(photoPath, System.IO.Path.GetFileName(u.LocalPath));
+                                    while (copiedFrom.ContainsKey(newImgpath) && copiedFrom[newImgpath] != u.LocalPath)
+                                        newImgpath = System.IO.Path.Combine(photoPath, "_" + System.IO.Path.GetFileName(newImgpath));
+                                    copiedFrom[newImgpath] = u.LocalPath;
                                     try
                                     {
                                         File.Copy(u.LocalPath, newImgpath, true);
+                                        // A failed copy leaves the attribute at the source file
+                                        node.Attributes["PhotoPage.ImageUri"].Value = newImgpath;
                                     }
                                     catch { }
-                                    // A failed copy is ignored; the attribute still points at the
-                                    // target path.
-                                    node.Attributes["PhotoPage.ImageUri"].Value = newImgpath;
                                 }
                             }
                         }
@@ -227,12 +231,15 @@ namespace MelraRen.BookEditor.Controls.CS
                                 if (File.Exists(u.LocalPath))
                                 {
                                     String newImgpath = System.IO.Path.Combine(photoPath, System.IO.Path.GetFileName(u.LocalPath));
+                                    while (copiedFrom.ContainsKey(newImgpath) && copiedFrom[newImgpath] != u.LocalPath)
+                                        newImgpath = System.IO.Path.Combine(photoPath, "_" + System.IO.Path.GetFileName(newImgpath));
+                                    copiedFrom[newImgpath] = u.LocalPath;
                                     try
                                     {
                                         File.Copy(u.LocalPath, newImgpath, true);
+                                        node.Attributes["PhotoPage.ImageUri"].Value = newImgpath;
                                     }
                                     catch { }
-                                    node.Attributes["PhotoPage.ImageUri"].Value = newImgpath;
                                 }
                             }
                         }
@@ -614,9 +621,9 @@ namespace MelraRen.BookEditor.Controls.CS
                         if (img.Source.GetType() == typeof(CroppedBitmap))
                         {
                             CroppedBitmap crpBmp = (CroppedBitmap)img.Source;
-                            // There is no fallback here as there is for the overlay. With no
-                            // decode height, imgWidth stays 1 and the ratio equals the source's
-                            // full pixel height.
+                            // With no decode height the crop is taken as already in source
+                            // pixels, as for the overlay.
+                            if (imgWidth == 1) { imgWidth = crpBmp.Source.PixelHeight; }
                             double ratio = (double)crpBmp.Source.PixelHeight / imgWidth;
                             int x = (int)(crpBmp.SourceRect.X * ratio);
                             int y = (int)(crpBmp.SourceRect.Y * ratio);

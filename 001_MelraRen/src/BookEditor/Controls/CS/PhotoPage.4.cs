@@ -406,7 +406,7 @@ namespace MelraRen.BookEditor.Controls.CS
             copyCanvas = null;
             jpeg = null;
 
-            rtb.Clear();
+            if (!rtb.IsFrozen) rtb.Clear();
 
             rtb = null;
 
@@ -618,7 +618,7 @@ namespace MelraRen.BookEditor.Controls.CS
             copyCanvas = null;
             jpeg = null;
 
-            rtb.Clear();
+            if (!rtb.IsFrozen) rtb.Clear();
 
             rtb = null;
 
@@ -780,12 +780,12 @@ namespace MelraRen.BookEditor.Controls.CS
         public ImageSource GetLayoutPreview(string f, ref string errors)
 
         {
-
+            FileStream orig = null;
             try
             {
                 // The file is opened for reading into a separate PhotoPage, so this page's own
                 // children are not touched.
-                FileStream orig = new FileStream(f, FileMode.Open);
+                orig = new FileStream(f, FileMode.Open, FileAccess.Read);
 
                 NameValueCollection outCollection = new NameValueCollection();
 
@@ -877,6 +877,7 @@ namespace MelraRen.BookEditor.Controls.CS
                 // Any failure, including a missing or locked file, yields null with the message in
                 // errors.
                 errors = er.Message;
+                orig?.Close();
                 return null;
             }
         }

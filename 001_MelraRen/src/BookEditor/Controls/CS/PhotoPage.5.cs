@@ -202,7 +202,7 @@ namespace MelraRen.BookEditor.Controls.CS
             element.SetValue(DistorciProperty, value);
             // With isParent false the resize adorner is looked up on the parent Grid, not on the
             // image.
-            GetResizeAdorner((FrameworkElement)element,false).ToggleVisibility(true);
+            GetResizeAdorner((FrameworkElement)element,false)?.ToggleVisibility(true);
             if (!value)
             {
 

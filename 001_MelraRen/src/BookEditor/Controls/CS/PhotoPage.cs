@@ -47,7 +47,7 @@ namespace MelraRen.BookEditor.Controls.CS {
 						 // mouse è sull'adorner
 						EnableAdorners(k, false);
 
-						selectedObjects.Add(k); //aggiungo oggetti alla selezione multipla
+						if (!selectedObjects.Contains(k)) selectedObjects.Add(k); //aggiungo oggetti alla selezione multipla
 					}
 				}
 			}
@@ -492,7 +492,7 @@ namespace MelraRen.BookEditor.Controls.CS {
 		/// </summary>
 		public void MezzaPagina() {
 			if (SelectedObjects.Count == 1) {
-				if (selectedObjects[0] is Grid && !selectedObjects[0].ToString().ToLower().StartsWith("bglayer")) {
+				if (selectedObjects[0] is Grid && !(selectedObjects[0] as Grid).Name.ToLower().StartsWith("bglayer")) {
 					Image i = null;
 					// The last non-mask Image in the Grid is the one re-centred after resizing.
 					foreach (FrameworkElement k in (selectedObjects[0] as Grid).Children) {
@@ -524,7 +524,7 @@ namespace MelraRen.BookEditor.Controls.CS {
 		/// </summary>
 		public void PaginaIntera() {
 			if (SelectedObjects.Count == 1) {
-				if (selectedObjects[0] is Grid && !selectedObjects[0].ToString().ToLower().StartsWith("bglayer")) {
+				if (selectedObjects[0] is Grid && !(selectedObjects[0] as Grid).Name.ToLower().StartsWith("bglayer")) {
 					Image i = null;
 					foreach (FrameworkElement k in (selectedObjects[0] as Grid).Children) {
 						if (k is Image && !k.Name.ToLower().StartsWith("masklayer"))

@@ -59,6 +59,8 @@ namespace MelraRen.BookEditor.Controls.CS
         {
             // Hidden rather than Collapsed, so the elements keep their place in the layout.
             Visibility vis; if (isvisible) vis = Visibility.Visible; else vis = Visibility.Hidden;
+            // Kept for the arrange, which shows the margin line and safety borders again
+            _hidden = !isvisible;
             
             border.Visibility = vis;
             border2.Visibility = vis;
@@ -138,7 +140,7 @@ namespace MelraRen.BookEditor.Controls.CS
             set
             {
                 _penColor = new SolidColorBrush(value);
-                this.InvalidateArrange();
+                this.InvalidateVisual();
                 _mainTitle.Foreground = _penColor;
                 _leftTitle.Foreground = _penColor;
                 _rightTitle.Foreground = _penColor;
@@ -171,6 +173,7 @@ namespace MelraRen.BookEditor.Controls.CS
         IList<Line> verticalLines = new List<Line>();
 
         bool marginLine = false;    //Línea vertical que divide las dos hojas
+        bool _hidden = false;
         bool showPageRulers = true;
         BitmapSource _displayLayer = null;
 
@@ -263,7 +266,8 @@ namespace MelraRen.BookEditor.Controls.CS
                 _vc.Add(verticalLines[verticalLines.Count - 1]);
             }
 
-            this.InvalidateArrange();
+            // Also renders again, for the ruler marks drawn in OnRender
+            this.InvalidateVisual();
         }
         #endregion
 
@@ -358,7 +362,7 @@ namespace MelraRen.BookEditor.Controls.CS
 
             if (marginLine)
             {
-                border3.Visibility = Visibility.Visible;
+                border3.Visibility = _hidden ? Visibility.Hidden : Visibility.Visible;
                 border3.Arrange(new Rect(0, 0, W, H));
             }
             else
@@ -369,12 +373,12 @@ namespace MelraRen.BookEditor.Controls.CS
 
             if (securityBorder > 0)
             {
-                // Only safety margins up to half the canvas height are arranged.
-                if (securityBorder <= _cnv.Height / 2)
+                // Only safety margins up to half the canvas height and half the width are arranged.
+                if (securityBorder <= _cnv.Height / 2 && securityBorder <= W / 2)
                 {
-                    border.Visibility = Visibility.Visible;
-                    border2.Visibility = Visibility.Visible;
-                    border_1.Visibility = Visibility.Visible;
+                    border.Visibility = _hidden ? Visibility.Hidden : Visibility.Visible;
+                    border2.Visibility = _hidden ? Visibility.Hidden : Visibility.Visible;
+                    border_1.Visibility = _hidden ? Visibility.Hidden : Visibility.Visible;
 
                     border.Arrange(new Rect(securityBorder, securityBorder, W - securityBorder * 2, H - securityBorder * 2));
                     border2.Arrange(new Rect(securityBorder, securityBorder, W - securityBorder * 2, H - securityBorder * 2));

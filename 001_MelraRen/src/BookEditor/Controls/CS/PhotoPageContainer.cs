@@ -37,7 +37,7 @@ namespace MelraRen.BookEditor.Controls.CS
                     try
                     {
                         // calculate zoom scaling based on viewport size
-                        var newWidth = ActualWidth - ((FrameworkElement)Content).Margin.Left * 5;
+                        var newWidth = ActualWidth - ((FrameworkElement)Content).Margin.Left * 2;
                         var newHeight = ActualHeight - ((FrameworkElement)Content).Margin.Top * 2;
 
                         var zoomHeight = newHeight / ((FrameworkElement)Content).Height;
