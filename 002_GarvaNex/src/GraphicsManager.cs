@@ -98,7 +98,8 @@ namespace GarvaNex
         {
             List<GraphicsElement> gElements = new List<GraphicsElement>();
 
-            string category = GetCategories().Count > 0 ? GetCategories()[categoryIndex] : "";
+            List<string> categories = GetCategories();
+            string category = categories.Count > 0 ? categories[categoryIndex] : "";
 
             foreach (string file in Directory.GetFiles(graphicsPath + "\\" + category,"*.jpg" ).Union(Directory.GetFiles(graphicsPath + "\\" + category, "*.png")))
             {

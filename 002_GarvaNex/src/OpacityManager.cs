@@ -150,7 +150,8 @@ namespace GarvaNex
         public static List<OpacityElement> GetGraphics (i18n translator=null, int categoryIndex=0)
         {
             List<OpacityElement> result = new List<OpacityElement>();
-            string category = GetCategories().Count > 0 ? GetCategories()[categoryIndex] : "";
+            List<string> categories = GetCategories();
+            string category = categories.Count > 0 ? categories[categoryIndex] : "";
 
             
             foreach (string file in Directory.GetFiles(graphicsPath + "\\" + category, "*.jpg").Union(Directory.GetFiles(graphicsPath + "\\" + category, "*.png")))

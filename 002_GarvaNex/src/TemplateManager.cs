@@ -121,7 +121,8 @@ namespace GarvaNex
             // categoryIndex must be below the number of categories or the indexer throws; with
             // none, graphicsPath itself is read. Order follows Directory.GetDirectories after empty
             // folders are dropped.
-            string category = TemplateManager.GetCategories().Count > 0 ? TemplateManager.GetCategories()[categoryIndex] : "";
+            List<string> categories = TemplateManager.GetCategories();
+            string category = categories.Count > 0 ? categories[categoryIndex] : "";
 
             foreach (string m in Directory.GetFiles(graphicsPath + "\\" + category, "*.jpg").Union(Directory.GetFiles(graphicsPath + "\\" + category, "*.png")))
             {
