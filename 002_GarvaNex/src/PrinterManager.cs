@@ -414,7 +414,7 @@ namespace GarvaNex
         {
             // Jobs added while the run was past its loops start a new run
             WorkerThread w = sender as WorkerThread;
-            if (e.Error == null && e.Result != null && !w.CancellationPending && w.coda.Lavori.Any(lav => !lav.ProcessedSuccess || !lav.InPrintQueue))
+            if (e.Error == null && !e.Cancelled && e.Result != null && w.coda.Lavori.Any(lav => !lav.ProcessedSuccess || !lav.InPrintQueue))
                 w.RunWorkerAsync();
         }
 
@@ -685,12 +685,14 @@ namespace GarvaNex
                             UIDispatcher?.Invoke((Action)(() => { cod.StatoLavoro = TranslationService.CurrentTranslator.GetString("STAMPA INVIATA"); }));
                         });
 
-                        // Cancelling has no effect once printing starts; CancellationPending is
-                        // checked only before this point.
+                        // Cancelling does not stop printing once it starts; it only keeps the
+                        // run from being restarted.
                         pg.Print();
 
                     }
                     e.Result = true;
+                    // CancellationPending is cleared before WorkCompleted runs, so a cancelled run says so here
+                    e.Cancel = cur.CancellationPending;
 
 
                 }
