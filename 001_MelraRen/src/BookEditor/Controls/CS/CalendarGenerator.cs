@@ -28,25 +28,25 @@ namespace MelraRen.BookEditor.Controls.CS
                     // culture.
                     DateTimeFormatInfo dfi = new System.Globalization.CultureInfo("it-IT").DateTimeFormat;
 
-                    SolidColorBrush bursh;
+                    SolidColorBrush brush;
                     // Sundays are always drawn in red, overriding the style's day colour.
                     if (curDate.DayOfWeek == DayOfWeek.Sunday)
                     {
-                        bursh = Brushes.Red;
+                        brush = Brushes.Red;
                     }
                     else
                     {
-                        bursh = new SolidColorBrush(stile.Daycolor);
+                        brush = new SolidColorBrush(stile.Daycolor);
                     }
 
                     // create the formatted text of the day
-                    FormattedText formattedTextDay = new FormattedText((i + 1).ToString(), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(stile.FontFamily, stile.Fontstyle, stile.Fontweight, stile.Fontstretch), stile.FontSize, bursh);
+                    FormattedText formattedTextDay = new FormattedText((i + 1).ToString(), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(stile.FontFamily, stile.Fontstyle, stile.Fontweight, stile.Fontstretch), stile.FontSize, brush);
 
                     // draw the day
                     dc.DrawText(formattedTextDay, new Point(0, dimensioni.Height));
 
                     // create the formatted text of the day name
-                    FormattedText formattedTextDayName = new FormattedText(curDate.ToString("ddd", dfi), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(stile.FontFamily, stile.Fontstyle, stile.Fontweight, stile.Fontstretch), stile.FontSize, bursh);
+                    FormattedText formattedTextDayName = new FormattedText(curDate.ToString("ddd", dfi), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(stile.FontFamily, stile.Fontstyle, stile.Fontweight, stile.Fontstretch), stile.FontSize, brush);
 
                     // The name starts 10 units after the day number's width, and that width is
                     // truncated to whole units.

@@ -26,9 +26,8 @@ namespace MelraRen.BookEditor.Controls.CS
                     .Max();
                 Panel.SetZIndex(element, maxZ + 1);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
             }
         }
         /// <summary>

@@ -697,8 +697,7 @@ namespace MelraRen.BookEditor.Controls.CS
             // Centimetres per unit come from the page height alone. A page 21 cm tall and 700
             // units high gives 0.03, so 400 units read as 12 cm. Results are rounded to two
             // decimals.
-            double ratiovertical = (double)((PhotoPage)_adornerElement).PageSizeCentimeters.Height / (double)((PhotoPage)_adornerElement).Height;
-            double ratioHV = (double)((PhotoPage)_adornerElement).PageSizeCentimeters.Width / (double)((PhotoPage)_adornerElement).PageSizeCentimeters.Height;
+            double ratiovertical = ((PhotoPage)_adornerElement).PageSizeCentimeters.Height / ((PhotoPage)_adornerElement).Height;
 
             return Math.Round(ratiovertical * (value), 2);
         }
