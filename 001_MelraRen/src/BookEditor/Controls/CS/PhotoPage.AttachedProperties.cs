@@ -273,9 +273,9 @@ namespace MelraRen.BookEditor.Controls.CS
                 // The callback looks up the adorner on the parent, which covers elements placed
                 // inside a Grid. SetUIOpacityMask looks it up on the element itself, so between
                 // them both cases refresh the mask.
-                if (PhotoPage.GetResizeAdorner((FrameworkElement)element, false)!=null)
+                if (PhotoPage.GetResizeAdorner(element, false)!=null)
                 {
-                    PhotoPage.GetResizeAdorner((FrameworkElement)element, false).UpdateOpacityMask();
+                    PhotoPage.GetResizeAdorner(element, false).UpdateOpacityMask();
                 }
             
 

@@ -285,7 +285,7 @@ namespace MelraRen.BookEditor.Controls.CS
 
             RenderTargetBitmap rtb = null;
             rtb = new RenderTargetBitmap((int)resolution.X, (int)resolution.Y, dpi, dpi, PixelFormats.Pbgra32);
-            (rtb as RenderTargetBitmap).Render(vm);
+            rtb.Render(vm);
             rtb.Freeze();
 
 
@@ -496,7 +496,7 @@ namespace MelraRen.BookEditor.Controls.CS
 
             RenderTargetBitmap rtb = null;
             rtb = new RenderTargetBitmap((int)resolution.X, (int)resolution.Y, dpi, dpi, PixelFormats.Pbgra32);
-            (rtb as RenderTargetBitmap).Render(vm);
+            rtb.Render(vm);
             rtb.Freeze();
 
 
@@ -732,7 +732,7 @@ namespace MelraRen.BookEditor.Controls.CS
         /// </summary>
         public void destroyForRelease()
         {
-            foreach (FrameworkElement c in (this.Children as UIElementCollection))
+            foreach (FrameworkElement c in this.Children)
             {
                 c.ContextMenu = null;
 

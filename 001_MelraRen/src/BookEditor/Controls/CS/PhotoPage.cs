@@ -56,7 +56,7 @@ namespace MelraRen.BookEditor.Controls.CS {
 			// selection.
 			if (SelectionChanged != null)
 				SelectionChanged(this, new SelectionChangedEventArgs(
-					SelectedEvent, new List<object>(), (selectedObjects.ToList() as IList)));
+					SelectedEvent, new List<object>(), selectedObjects.ToList()));
 
 			// Marking the preview handled stops ordinary handlers of the paired bubbling
 			// MouseLeftButtonDown on the child elements.
