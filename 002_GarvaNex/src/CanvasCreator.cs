@@ -193,7 +193,7 @@ namespace GarvaNex
                         // 1889.8 px, and a 945 px crop gives 2.0.
                         double resizeAmount = ((default_piece_height+border*2)) / 2.54 * RenderingDPI / cp.PixelHeight;
 
-                        TransformedBitmap tb = new TransformedBitmap((BitmapSource)cp, new ScaleTransform(resizeAmount, resizeAmount));
+                        TransformedBitmap tb = new TransformedBitmap(cp, new ScaleTransform(resizeAmount, resizeAmount));
                         JpegBitmapEncoder encoder = new JpegBitmapEncoder();
                         encoder.Frames.Add(BitmapFrame.Create(tb));
                         // FileMode.Create overwrites an existing piece with the same name.

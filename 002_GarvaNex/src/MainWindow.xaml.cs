@@ -1159,7 +1159,7 @@ namespace GarvaNex
             {
                 if (pp1.SelectedObjects[0].GetType() == typeof(Grid))
                 {
-                    PhotoPanel pp = new PhotoPanel(this.pp1, pp1.SelectedObjects[0] as FrameworkElement);
+                    PhotoPanel pp = new PhotoPanel(this.pp1, pp1.SelectedObjects[0]);
                     EditObjectTab.Content = pp;
                 }
                 if (pp1.SelectedObjects[0].GetType() == typeof(TextBlock))
@@ -1463,7 +1463,7 @@ namespace GarvaNex
                 try
                 {
                     System.Windows.Controls.Grid g = (System.Windows.Controls.Grid)pp1.SelectedObjects[0];
-                    pp1.ReplaceImage(dialog.FileName, (FrameworkElement)pp1.SelectedObjects[0], false);
+                    pp1.ReplaceImage(dialog.FileName, pp1.SelectedObjects[0], false);
                         
                     if (g != null)
                     {
@@ -1530,7 +1530,7 @@ namespace GarvaNex
         {
             if (pp1.SelectedObjects.Count == 1)
             {
-                pp1.Rotate90((FrameworkElement)pp1.SelectedObjects[0]);
+                pp1.Rotate90(pp1.SelectedObjects[0]);
             }
         }
 
@@ -1610,7 +1610,7 @@ namespace GarvaNex
         {
             if (updateCoordinates)
             {
-                Point p = e.GetPosition(CurrentWorkingTable as UIElement);
+                Point p = e.GetPosition(CurrentWorkingTable);
                 double actualX = Math.Round((p.X / RulerScrollViewer.GetRulerHorizontalCentimeters(WorkingTableContainer)), 2);
                 double actualY = Math.Round((p.Y / RulerScrollViewer.GetRulerVerticalCentimeters(WorkingTableContainer)), 2);
                 txtCoordinates.Text = "X: " + actualX + "  Y: " + actualY + "  (cm)";
@@ -2232,7 +2232,7 @@ namespace GarvaNex
                         try
                         {
                             Rect r = new Rect(0, 0, (provinoSize * 0.48 / 2.54) * 200, (provinoSize * 0.48 / 2.54) * 200);
-                            RenderTargetBitmap rtb = new RenderTargetBitmap((int)(r.Width * 2.0833333333333335), (int)(r.Height * 2.0833333333333335), 200.0, 200.0, PixelFormats.Pbgra32);
+                            RenderTargetBitmap rtb = new RenderTargetBitmap((int)(r.Width * (200.0 / 96)), (int)(r.Height * (200.0 / 96)), 200.0, 200.0, PixelFormats.Pbgra32);
                             DrawingVisual dw = CreateProvino(f, new Rect(new System.Windows.Size(r.Width, r.Height)));
                             rtb.Render(dw);
                             var encoder = new JpegBitmapEncoder();
@@ -2484,7 +2484,7 @@ namespace GarvaNex
         {
             if (pp1.SelectedObjects.Count == 1)
             {
-                pp1.AdattaDistorci((FrameworkElement)pp1.SelectedObjects[0]);
+                pp1.AdattaDistorci(pp1.SelectedObjects[0]);
             }
         }
 

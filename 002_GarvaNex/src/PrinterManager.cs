@@ -438,7 +438,7 @@ namespace GarvaNex
             if (cod != null && cur.CancellationPending == false)
             {
                 int dpiApproximation = 200;
-                int pixelPerCM = (int)((double)dpiApproximation / 2.54);
+                int pixelPerCM = (int)(dpiApproximation / 2.54);
                 
                 int totalJobs = cod.Lavori.Count;
                 try
@@ -450,12 +450,12 @@ namespace GarvaNex
                         // only after every step, so a cancelled job stays unprocessed and the next
                         // run starts it again from a fresh copy.
                         Lavoro job = cod.Lavori.Where<Lavoro>(lav => !lav.ProcessedSuccess).ToList()[0];
-                        UIDispatcher?.Invoke((Action)(() =>
+                        UIDispatcher?.Invoke(() =>
                         {
                             cod.StatoLavoro = "RIP " + job.jobName;
                             job.ShortStatus = "[RIP]";
                             job.ShortStatusColor = "Blue";
-                        }));
+                        });
                         //determino il profilo da utilizzare
                         string printername = cod.StampanteAssociata;
                         string colorprofiletouse = "";
@@ -519,11 +519,11 @@ namespace GarvaNex
                         if ( File.Exists(outputFileName)) job.montageFile = outputFileName;
                         job.ProcessedSuccess = true;
                         cur.ReportProgress((int)Math.Round((double)cod.Lavori.Count(lav => lav.ProcessedSuccess) / (double)totalJobs * 100, 0));
-                        UIDispatcher?.Invoke((Action)(() =>
+                        UIDispatcher?.Invoke(() =>
                         {
                             job.ShortStatus = "[RIP OK]";
                             job.ShortStatusColor = "Black";
-                        }));
+                        });
                     }
                     //***************************************
                     //procedo con la messa in coda di stampa
@@ -588,7 +588,7 @@ namespace GarvaNex
                         pg.DocumentName = "SUBLIMATION RIP";
                         pg.PrinterSettings = ps1;
                         pg.DefaultPageSettings = ps1.DefaultPageSettings;
-                        UIDispatcher?.Invoke((Action)(() => { cod.StatoLavoro = TranslationService.CurrentTranslator.GetString("STAMPA IN CORSO"); }));
+                        UIDispatcher?.Invoke(() => { cod.StatoLavoro = TranslationService.CurrentTranslator.GetString("STAMPA IN CORSO"); });
 
                         pg.PrintPage += new PrintPageEventHandler((s, pager) =>
                         {
@@ -642,23 +642,23 @@ namespace GarvaNex
                                         img = null;
                                         File.Delete(printjob.montageFile);
                                         
-                                        UIDispatcher?.Invoke((Action)(() =>
+                                        UIDispatcher?.Invoke(() =>
                                         {
                                             printjob.ShortStatus = "[PRINTED]";
                                             printjob.ShortStatusColor = "Green";
                                             printjob.ErrorDetail = "";
-                                        }));
+                                        });
 
                                         
                                     }
                                     catch (Exception exe1)
                                     {
-                                        UIDispatcher?.Invoke((Action)(() =>
+                                        UIDispatcher?.Invoke(() =>
                                         {
                                             printjob.ShortStatus = "[ERROR]";
                                             printjob.ShortStatusColor = "Red";
                                             printjob.ErrorDetail = exe1.Message + "\n" + exe1.InnerException?.Message + "\n" + exe1.StackTrace;
-                                        }));
+                                        });
 
                                     }
 
@@ -682,7 +682,7 @@ namespace GarvaNex
 
                         pg.EndPrint += new PrintEventHandler((s, pe) =>
                         {                  
-                            UIDispatcher?.Invoke((Action)(() => { cod.StatoLavoro = TranslationService.CurrentTranslator.GetString("STAMPA INVIATA"); }));
+                            UIDispatcher?.Invoke(() => { cod.StatoLavoro = TranslationService.CurrentTranslator.GetString("STAMPA INVIATA"); });
                         });
 
                         // Cancelling does not stop printing once it starts; it only keeps the
@@ -698,11 +698,11 @@ namespace GarvaNex
                 }
                 catch (Exception ex1)
                 {
-                    UIDispatcher?.Invoke((Action)(() =>
+                    UIDispatcher?.Invoke(() =>
                     {
                         cod.StatoErrore = ex1.Message;
                         cod.StatoLavoro = TranslationService.CurrentTranslator.GetString("ERRORE");
-                    }));
+                    });
                 }
             }
         }

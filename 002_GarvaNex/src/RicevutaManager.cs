@@ -194,7 +194,7 @@ namespace GarvaNex
                     }
                     else
                     {
-                        heightResized = container.Width * (double)((double)img.Height / (double)img.Width);
+                        heightResized = container.Width * ((double)img.Height / (double)img.Width);
                     }
                     graphics.DrawImage(img, point.X, point.Y, container.Width, (int)heightResized);
                     point.Y = point.Y + (int)heightResized + 3;

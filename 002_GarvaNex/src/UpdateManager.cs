@@ -442,7 +442,7 @@ namespace GarvaNex
                 MemoryStream ms = new MemoryStream(data);
                 System.Xml.Serialization.XmlSerializer reader = new System.Xml.Serialization.XmlSerializer(typeof(List<SheetFormat>));
 
-                result = (List<SheetFormat>)reader.Deserialize(ms as Stream);
+                result = (List<SheetFormat>)reader.Deserialize(ms);
                 ms.Close();
                 ms.Dispose();
             }
