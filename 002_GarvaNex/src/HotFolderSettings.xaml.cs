@@ -79,20 +79,20 @@ namespace GarvaNex
             //Tenta la connessione col sito se viene selezionato prestashop
             if ((comboBox.SelectedItem as string) == "ZenroVo")
             {
-                bool love = false;
+                bool connesso = false;
 
                 try
                 {
                     ProductFactory pf = new ProductFactory("https://www.zenrovo.example/" + password.Text + "/api", username.Text, "");
                     if (pf.GetIds().Count > 0)
                     {
-                        love = true;
+                        connesso = true;
                     }
                     pf = null;
                 }
                 catch { }
 
-                MessageBox.Show(((MainWindow)this.Owner).translator.GetString(love ? "Connessione al sito effettuata con successo." : "Errore durante la connessione al sito. Verifica utente e password."), "", MessageBoxButton.OK, love ? MessageBoxImage.Information : MessageBoxImage.Error, MessageBoxResult.OK);
+                MessageBox.Show(((MainWindow)this.Owner).translator.GetString(connesso ? "Connessione al sito effettuata con successo." : "Errore durante la connessione al sito. Verifica utente e password."), "", MessageBoxButton.OK, connesso ? MessageBoxImage.Information : MessageBoxImage.Error, MessageBoxResult.OK);
             }
         }
     }
