@@ -49,8 +49,6 @@ namespace GarvaNex.ImagingWrapper
         public TestClass2() {
             using (MagickImage image = new MagickImage("test.jpg")) {
                 var d = new Density(300,DensityUnit.PixelsPerInch);
-                var w = 2.13;
-                var h = 2.5;
                 
 
             }
@@ -146,7 +144,6 @@ namespace GarvaNex.ImagingWrapper
                     image.SetProfile(ColorProfiles.SRGB);
                     image.SetProfile(ColorProfiles.USWebCoatedSWOP);
                 }
-                double total = 0;
                 cyan_coverage = image.Statistics().GetChannel((PixelChannel.Cyan)).Mean;
                 magenta_coverage = image.Statistics().GetChannel((PixelChannel.Magenta)).Mean;
                 yellow_coverage = image.Statistics().GetChannel((PixelChannel.Yellow)).Mean;
@@ -161,8 +158,7 @@ namespace GarvaNex.ImagingWrapper
 
                 // The sum of four fractions runs from 0 to 4. For example, 0.5 + 0.4 + 0.3 + 0.2 =
                 // 1.4, which means 140 % total ink.
-                total = cyan_coverage + magenta_coverage + yellow_coverage + black_coverage;
-                total_ink_percent = total;
+                total_ink_percent = cyan_coverage + magenta_coverage + yellow_coverage + black_coverage;
 
                 image.Dispose();
                 image = null;
