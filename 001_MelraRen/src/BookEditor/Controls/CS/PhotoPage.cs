@@ -160,27 +160,27 @@ namespace MelraRen.BookEditor.Controls.CS {
 					// The menu kind is chosen by exact type, so subclasses fall to 0. 1 is a Grid
 					// holding a non-mask Image, 2 is a TextBlock, 3 is an Image. With 0 an empty
 					// menu is still assigned, and the menu is never rebuilt.
-					int mask = 0;
+					int tipoMenu = 0;
 
 					if (rsz.ContextMenu == null) {
 						if (k.GetType() == typeof(Grid)) {
 							foreach (FrameworkElement x in ((Grid)k).Children) {
 								if (x.GetType() == typeof(Image) && !x.Name.StartsWith("masklayer")) {
-									mask = 1;
+									tipoMenu = 1;
 								}
 							}
 						}
 						
 						if (k.GetType() == typeof(TextBlock)) {
-							mask = 2;
+							tipoMenu = 2;
 						}
 
 						if (k.GetType() == typeof(Image))
-							mask = 3;
+							tipoMenu = 3;
 
 						
 						ContextMenu cm2 = new ContextMenu();
-						switch (mask) {
+						switch (tipoMenu) {
 							case 1:
 								MenuItem _elimina2 = new MenuItem() {
 									Header = getTranslation("Elimina"),
